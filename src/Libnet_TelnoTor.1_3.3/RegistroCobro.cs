@@ -10,7 +10,6 @@ using Scisa.eFact.SDK3.CFDI;
 using Scisa.eFact.SDK.Comun;
 
 using GarvoLin.dbGARDELIX;
-using GarvoLin.catCFDI;
 
 namespace GarvoLin
 {
@@ -33,7 +32,7 @@ namespace GarvoLin
                 string CFDDirectorio;
                 string CFDCertificado;
                 string CFDLlavePrivada;
-                string CFDIFormatoPDF;
+                int CFDIFormatoPDF;
                 string CFDIVersion;
                 int aTipo;
 

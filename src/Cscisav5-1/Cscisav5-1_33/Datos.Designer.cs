@@ -94,3 +94,14 @@ public enum RetencionTypeImpuesto {
     /// <remarks/>
     IVA,
 }
+
+/// <remarks/>
+[System.CodeDom.Compiler.GeneratedCodeAttribute("xsd", "2.0.50727.3038")]
+[System.SerializableAttribute()]
+[System.Diagnostics.DebuggerStepThroughAttribute()]
+[System.ComponentModel.DesignerCategoryAttribute("code")]
+[System.Xml.Serialization.XmlTypeAttribute(Namespace="http://www.buzonfiscal.com/ns/addenda/bf/2")]
+[System.Xml.Serialization.XmlRootAttribute("AddendaBuzonFiscal", Namespace="http://www.buzonfiscal.com/ns/addenda/bf/2", IsNullable=false)]
+public partial class AddendaBuzonFiscalType
+{
+}

@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using ApacheFop;
 using ThoughtWorks.QRCode.Codec;
-using ThoughtWorks.QRCode.Codec.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
 

@@ -1,5 +1,4 @@
 using System;
-using EFact5_2;
 using System.Data.SqlClient;
 using System.Data.Common;
 using System.Data; 

@@ -1,0 +1,42 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+
+namespace GarvoLin.dbGARDELIX
+{
+    class GARDELIXParam
+    {
+        public string Error = "";
+        public string RutaArchivos = "";
+        public string RutaArchivosCobro = "";
+        public bool DirectorioCobroElectronicoAgeM;
+
+        public void LeeParametros(SqlConnection Coneccion)
+        {
+            try
+            {
+                Error = "";
+                SqlDataReader MiRegistro = null;
+                SqlCommand MiComando = new SqlCommand("Select * From GARDELIXParam", Coneccion);
+                MiRegistro = MiComando.ExecuteReader();
+
+                if (MiRegistro.HasRows)
+                {
+                    MiRegistro.Read();
+                    RutaArchivos = MiRegistro["RutaArchivos"].ToString();
+                    RutaArchivosCobro = MiRegistro["RutaArchivosCobro"].ToString();
+                    DirectorioCobroElectronicoAgeM = Convert.ToBoolean(MiRegistro["DirectorioCobroElectronicoAgeM"]);
+                }
+                else
+                {
+                    Error = "Error.No se encontraron los Parámetros en GARDELIXParam";
+                }
+                MiRegistro.Close();
+            }
+            catch (Exception ex)
+            {
+                Error = "Error." + ex.Message;
+            }
+        }
+    }
+}
