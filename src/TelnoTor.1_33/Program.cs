@@ -604,6 +604,7 @@ namespace GarvoLin
                             }
                             if (miGLobales.EsNull(Tabla, "TimbradoCodigoQR", Campo, Conexion))
                             {
+                                Img = miEspecialesPDF.imageToByteArrayjpeg(pdf.ConstruirQRjpeg(comprobanteEmisor.Rfc, comprobanteReceptor.Rfc, comprobante.Total, UUID, Directorio));
                                 miGLobales.ActualizaCampoImg(Tabla, "TimbradoCodigoQR", Img, Campo, Conexion);
                             }
                             File.Delete(Directorio + Archivo + "Temp.xml");
