@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Start script of the stand-ins: starts PostgreSQL and the SQL Server stand-in (stubs/ServidorTds) on
+# Start script of the stand-ins: builds stubs/rutas/librutas.so (see rutas.c), starts PostgreSQL and the SQL Server stand-in (stubs/ServidorTds) on
 # 127.0.0.1 at GARVOLIN_PUERTO (14330), writes the ODBC DSN BDSAV5-1 into Mono's registry pointing at it,
 # and loads db/GARDELIX.sql and the sample data (stubs/muestra) into a new database GARDELIX, with the
 # folders and the CSD of the sample series under GARVOLIN_DATOS (/tmp/garvolin).
@@ -15,6 +15,7 @@ runuser -u postgres -- psql -qtAc "SELECT 1 FROM pg_roles WHERE rolname = '$usua
     runuser -u postgres -- psql -qc "CREATE ROLE \"$usuario\" SUPERUSER LOGIN"
 postgres="Host=/var/run/postgresql;Username=$usuario"
 
+gcc -shared -fPIC -O2 -o "$raiz/stubs/rutas/librutas.so" "$raiz/stubs/rutas/rutas.c" -ldl
 dotnet build "$raiz/stubs/ServidorTds" -c Release -o "$raiz/stubs/ServidorTds/bin/servidor" -v q -nologo >/dev/null
 servidor="$raiz/stubs/ServidorTds/bin/servidor/ServidorTds.dll"
 

@@ -33,6 +33,7 @@ namespace GarvoLin.Tests
                 RedirectStandardError = true
             };
             inicio.EnvironmentVariables["MONO_IOMAP"] = "all";
+            inicio.EnvironmentVariables["LD_PRELOAD"] = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../../stubs/rutas/librutas.so"));
             var corrida = new Corrida();
             using (Process proceso = Process.Start(inicio))
             {
