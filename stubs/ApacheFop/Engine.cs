@@ -3,6 +3,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Xml;
 
 namespace ApacheFop
 {
@@ -16,7 +17,10 @@ namespace ApacheFop
             {
                 string entrada = Path.Combine(carpeta, "documento.fo");
                 string salida = Path.Combine(carpeta, "documento.pdf");
-                File.WriteAllText(entrada, fo);
+                // Saved in the encoding that the FO's declaration names (utf-16 when it comes from a StringWriter).
+                var documento = new XmlDocument();
+                documento.LoadXml(fo);
+                documento.Save(entrada);
                 var inicio = new ProcessStartInfo("fop", "-q -fo \"" + entrada + "\" -pdf \"" + salida + "\"")
                 {
                     UseShellExecute = false,
