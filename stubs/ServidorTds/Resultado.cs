@@ -13,10 +13,19 @@ namespace ServidorTds
 {
     public static class Resultado
     {
-        private static readonly DateTime Base1900 = new DateTime(1900, 1, 1);
-
-        public static void Escribe(BinaryWriter s, NpgsqlDataReader lector, List<object[]> filas)
+        // Reads the whole result first, since a decimal column's scale is the largest of its values'. Gives the row count.
+        public static int Escribe(BinaryWriter s, NpgsqlDataReader lector)
         {
+            var filas = new List<object[]>();
+            while (lector.Read())
+            {
+                var fila = new object[lector.FieldCount];
+                for (int c = 0; c < fila.Length; c++)
+                {
+                    fila[c] = lector.IsDBNull(c) ? null : Valor(lector.GetDataTypeName(c), lector.GetString(c));
+                }
+                filas.Add(fila);
+            }
             int columnas = lector.FieldCount;
             var tipos = new Type[columnas];
             var escalas = new byte[columnas];
@@ -27,7 +36,7 @@ namespace ServidorTds
                 tipos[c] = Tipo(lector.GetDataTypeName(c));
                 s.Write(0);
                 s.Write((ushort)0x0001);
-                if (tipos[c] == typeof(int) || tipos[c] == typeof(long))
+                if (tipos[c] == typeof(int))
                 {
                     s.Write(new byte[] { 0x26, 4 });
                 }
@@ -39,7 +48,7 @@ namespace ServidorTds
                 {
                     s.Write(new byte[] { 0x68, 1 });
                 }
-                else if (tipos[c] == typeof(double) || tipos[c] == typeof(float))
+                else if (tipos[c] == typeof(double))
                 {
                     s.Write(new byte[] { 0x6D, 8 });
                 }
@@ -80,6 +89,7 @@ namespace ServidorTds
                     Valor(s, tipos[c], escalas[c], fila[c]);
                 }
             }
+            return filas.Count;
         }
 
         private static Type Tipo(string tipoPostgres)
@@ -99,7 +109,7 @@ namespace ServidorTds
 
         // The text of a value as PostgreSQL writes it, read as the type that SqlClient is to hand back.
         // decimal.Parse rounds a numeric past 28 digits, as SQL Server cuts the scale of its decimal results.
-        public static object Valor(string tipoPostgres, string texto)
+        private static object Valor(string tipoPostgres, string texto)
         {
             Type tipo = Tipo(tipoPostgres);
             if (tipo == typeof(int)) return int.Parse(texto, CultureInfo.InvariantCulture);
@@ -136,7 +146,7 @@ namespace ServidorTds
             {
                 s.Write((byte)0);
             }
-            else if (tipo == typeof(int) || tipo == typeof(long))
+            else if (tipo == typeof(int))
             {
                 s.Write((byte)4);
                 s.Write(Convert.ToInt32(valor));
@@ -151,7 +161,7 @@ namespace ServidorTds
                 s.Write((byte)1);
                 s.Write((bool)valor);
             }
-            else if (tipo == typeof(double) || tipo == typeof(float))
+            else if (tipo == typeof(double))
             {
                 s.Write((byte)8);
                 s.Write(Convert.ToDouble(valor));
@@ -172,7 +182,7 @@ namespace ServidorTds
             {
                 DateTime fecha = (DateTime)valor;
                 s.Write((byte)8);
-                s.Write((fecha.Date - Base1900).Days);
+                s.Write((fecha.Date - Sesion.Base1900).Days);
                 s.Write((uint)Math.Round(fecha.TimeOfDay.Ticks * 300.0 / TimeSpan.TicksPerSecond));
             }
         }

@@ -15,7 +15,7 @@ namespace ServidorTds
     {
         internal static readonly byte[] Intercalacion = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
         private static readonly Encoding Ansi = Encoding.GetEncoding(1252);
-        private static readonly DateTime Base1900 = new DateTime(1900, 1, 1);
+        internal static readonly DateTime Base1900 = new DateTime(1900, 1, 1);
 
         private readonly TcpClient cliente;
         private readonly NetworkStream red;
@@ -42,7 +42,7 @@ namespace ServidorTds
                     {
                         case 0x12: Envia(0x04, RespuestaPrelogin()); break;
                         case 0x10: Envia(0x04, Login(mensaje)); break;
-                        case 0x01: Envia(0x04, Ejecuta(Encoding.Unicode.GetString(mensaje, SaltaEncabezados(mensaje), mensaje.Length - SaltaEncabezados(mensaje)), null, false)); break;
+                        case 0x01: Envia(0x04, Ejecuta(Encoding.Unicode.GetString(mensaje, Encabezados(mensaje), mensaje.Length - Encabezados(mensaje)), null, false)); break;
                         case 0x03: Envia(0x04, Rpc(mensaje)); break;
                         case 0x06: Envia(0x04, Done(0xFD, 0x20, 0)); break;
                         default: throw new InvalidDataException("Paquete TDS no soportado: " + tipo);
@@ -136,7 +136,7 @@ namespace ServidorTds
             {
                 salida.Write(opcion);
             }
-            return ((MemoryStream)salida.BaseStream).ToArray();
+            return Bytes(salida);
         }
 
         private byte[] Login(byte[] m)
@@ -153,7 +153,7 @@ namespace ServidorTds
             {
                 Error(s, 4060, "No se puede abrir la base de datos \"" + baseDatos + "\": " + ex.Message);
                 s.Write(Done(0xFD, 0x02, 0));
-                return ((MemoryStream)s.BaseStream).ToArray();
+                return Bytes(s);
             }
             var cambio = new BinaryWriter(new MemoryStream());
             cambio.Write((byte)1);
@@ -178,18 +178,24 @@ namespace ServidorTds
             acuse.Write(new byte[] { 15, 0, 0x07, 0xD0 });
             Token(s, 0xAD, acuse);
             s.Write(Done(0xFD, 0, 0));
-            return ((MemoryStream)s.BaseStream).ToArray();
+            return Bytes(s);
         }
 
-        private static int SaltaEncabezados(byte[] m)
+        // The length of ALL_HEADERS, which SQL batches and RPC requests begin with.
+        private static int Encabezados(byte[] m)
         {
             return BitConverter.ToInt32(m, 0);
+        }
+
+        private static byte[] Bytes(BinaryWriter s)
+        {
+            return ((MemoryStream)s.BaseStream).ToArray();
         }
 
         private byte[] Rpc(byte[] m)
         {
             var r = new BinaryReader(new MemoryStream(m));
-            r.BaseStream.Position = SaltaEncabezados(m);
+            r.BaseStream.Position = Encabezados(m);
             int largoNombre = r.ReadUInt16();
             string procedimiento = largoNombre == 0xFFFF ? (r.ReadUInt16() == 10 ? "sp_executesql" : "?") : Encoding.Unicode.GetString(r.ReadBytes(largoNombre * 2));
             r.ReadUInt16();
@@ -211,7 +217,7 @@ namespace ServidorTds
                 var s = new BinaryWriter(new MemoryStream());
                 Error(s, 2812, "Procedimiento no soportado: " + procedimiento);
                 s.Write(Done(0xFE, 0x02, 0));
-                return ((MemoryStream)s.BaseStream).ToArray();
+                return Bytes(s);
             }
             return Ejecuta((string)valores[0], parametros, true);
         }
@@ -350,18 +356,7 @@ namespace ServidorTds
                             continue;
                         }
                         hayResultados = true;
-                        var filas = new List<object[]>();
-                        while (lector.Read())
-                        {
-                            var fila = new object[lector.FieldCount];
-                            for (int c = 0; c < fila.Length; c++)
-                            {
-                                fila[c] = lector.IsDBNull(c) ? null : Resultado.Valor(lector.GetDataTypeName(c), lector.GetString(c));
-                            }
-                            filas.Add(fila);
-                        }
-                        Resultado.Escribe(s, lector, filas);
-                        s.Write(Done(done, 0x11, filas.Count));
+                        s.Write(Done(done, 0x11, Resultado.Escribe(s, lector)));
                     }
                     while (lector.NextResult());
                     if (!hayResultados)
@@ -385,7 +380,7 @@ namespace ServidorTds
             {
                 s.Write(Done(0xFD, 0, 0));
             }
-            return ((MemoryStream)s.BaseStream).ToArray();
+            return Bytes(s);
         }
 
         private static byte[] Done(byte token, ushort estado, long filas)
@@ -395,7 +390,7 @@ namespace ServidorTds
             s.Write(estado);
             s.Write((ushort)0xC1);
             s.Write(filas);
-            return ((MemoryStream)s.BaseStream).ToArray();
+            return Bytes(s);
         }
 
         private static void Error(BinaryWriter s, int numero, string mensaje)
@@ -414,7 +409,7 @@ namespace ServidorTds
 
         private static void Token(BinaryWriter s, byte token, BinaryWriter contenido)
         {
-            byte[] datos = ((MemoryStream)contenido.BaseStream).ToArray();
+            byte[] datos = Bytes(contenido);
             s.Write(token);
             s.Write((ushort)datos.Length);
             s.Write(datos);
