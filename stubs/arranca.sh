@@ -10,6 +10,7 @@ datos=${GARVOLIN_DATOS:-/tmp/garvolin}
 usuario=$(id -un)
 version=$(ls /usr/lib/postgresql | sort -n | tail -1)
 
+[ -d "/etc/postgresql/$version/main" ] || pg_createcluster "$version" main
 pg_ctlcluster "$version" main status >/dev/null 2>&1 || pg_ctlcluster "$version" main start
 runuser -u postgres -- psql -qtAc "SELECT 1 FROM pg_roles WHERE rolname = '$usuario'" | grep -q 1 ||
     runuser -u postgres -- psql -qc "CREATE ROLE \"$usuario\" SUPERUSER LOGIN"
@@ -27,7 +28,7 @@ mkdir -p "$datos/archivos" "$datos/cobros" "$datos/csd" "$datos/api"
 cp "$raiz/stubs/muestra/csd.cer" "$raiz/stubs/muestra/csd.key" "$datos/csd/"
 sed "s#\$(DATOS)#$datos#g" "$raiz/stubs/muestra/datos.sql" > "$datos/datos.sql"
 
-psql -h /var/run/postgresql -d postgres -qc "DROP DATABASE IF EXISTS gardelix" -c "CREATE DATABASE gardelix"
+psql -h /var/run/postgresql -d postgres -qc "DROP DATABASE IF EXISTS gardelix WITH (FORCE)" -c "CREATE DATABASE gardelix"
 dotnet "$servidor" --cargar "$postgres;Database=gardelix" "$raiz/db/GARDELIX.sql" "$datos/datos.sql"
 for numfac in $(psql -h /var/run/postgresql -d gardelix -qtAc "SELECT numfac FROM gardelixfaccfd"); do
     nombre=$(psql -h /var/run/postgresql -d gardelix -qtAc "SELECT replace(nombrecfd, '.pdf', '.xml') FROM gardelixfaccfd WHERE numfac = '$numfac'")
