@@ -148,8 +148,6 @@ namespace Scisa.eFact.SDK3.CFDI
 
     public class ComprobanteImpuestosRetencion
     {
-        [XmlAttribute] public string Impuesto { get; set; }
-        [XmlAttribute] public decimal Importe { get; set; }
     }
 
     public class ComprobanteImpuestosTraslado

@@ -64,7 +64,6 @@ namespace Scisa.eFact.SDK3.CFDI
         [XmlAttribute] public string RfcProvCertif { get; set; }
         [XmlAttribute] public string SelloCFD { get; set; }
         [XmlAttribute] public string NoCertificadoSAT { get; set; }
-        [XmlAttribute] public string SelloSAT { get; set; }
 
         // The SAT's original string of the stamp (TFD 1.1): ||Version|UUID|FechaTimbrado|RfcProvCertif|SelloCFD|NoCertificadoSAT||
         [XmlIgnore]

@@ -20,6 +20,7 @@ namespace GarvoLin.Tests
                 Assert.EndsWith("/archivos", parametros.RutaArchivos);
                 Assert.EndsWith("/cobros", parametros.RutaArchivosCobro);
                 Assert.False(parametros.DirectorioCobroElectronicoAgeM);
+                string fila = "'" + parametros.RutaArchivos + "', '" + parametros.RutaArchivosCobro + "', 0";
                 try
                 {
                     Bd.Ejecuta("Update GARDELIXParam Set DirectorioCobroElectronicoAgeM = 1");
@@ -32,7 +33,7 @@ namespace GarvoLin.Tests
                 finally
                 {
                     Bd.Ejecuta("Delete From GARDELIXParam");
-                    Bd.Ejecuta("Insert Into GARDELIXParam Values ('" + parametros.RutaArchivos + "', '" + parametros.RutaArchivosCobro + "', 0)");
+                    Bd.Ejecuta("Insert Into GARDELIXParam Values (" + fila + ")");
                 }
             }
         }
