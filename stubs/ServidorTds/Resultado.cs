@@ -16,24 +16,27 @@ namespace ServidorTds
         // Reads the whole result first, since a decimal column's scale is the largest of its values'. Gives the row count.
         public static int Escribe(BinaryWriter s, NpgsqlDataReader lector)
         {
+            int columnas = lector.FieldCount;
+            var tipos = new Type[columnas];
+            for (int c = 0; c < columnas; c++)
+            {
+                tipos[c] = Tipo(lector.GetDataTypeName(c));
+            }
             var filas = new List<object[]>();
             while (lector.Read())
             {
-                var fila = new object[lector.FieldCount];
-                for (int c = 0; c < fila.Length; c++)
+                var fila = new object[columnas];
+                for (int c = 0; c < columnas; c++)
                 {
-                    fila[c] = lector.IsDBNull(c) ? null : Valor(lector.GetDataTypeName(c), lector.GetString(c));
+                    fila[c] = lector.IsDBNull(c) ? null : Valor(tipos[c], lector.GetString(c));
                 }
                 filas.Add(fila);
             }
-            int columnas = lector.FieldCount;
-            var tipos = new Type[columnas];
             var escalas = new byte[columnas];
             s.Write((byte)0x81);
             s.Write((ushort)columnas);
             for (int c = 0; c < columnas; c++)
             {
-                tipos[c] = Tipo(lector.GetDataTypeName(c));
                 s.Write(0);
                 s.Write((ushort)0x0001);
                 if (tipos[c] == typeof(int))
@@ -109,9 +112,8 @@ namespace ServidorTds
 
         // The text of a value as PostgreSQL writes it, read as the type that SqlClient is to hand back.
         // decimal.Parse rounds a numeric past 28 digits, as SQL Server cuts the scale of its decimal results.
-        private static object Valor(string tipoPostgres, string texto)
+        private static object Valor(Type tipo, string texto)
         {
-            Type tipo = Tipo(tipoPostgres);
             if (tipo == typeof(int)) return int.Parse(texto, CultureInfo.InvariantCulture);
             if (tipo == typeof(short)) return short.Parse(texto, CultureInfo.InvariantCulture);
             if (tipo == typeof(decimal)) return decimal.Parse(texto, CultureInfo.InvariantCulture);

@@ -40,8 +40,8 @@ namespace ServidorTds
                 }
                 simbolos.Add(s);
             }
-            bool ddl = simbolos.Exists(s => !string.IsNullOrWhiteSpace(s)) &&
-                simbolos.Find(s => !string.IsNullOrWhiteSpace(s)).Equals("CREATE", StringComparison.OrdinalIgnoreCase);
+            string primero = simbolos.Find(s => !string.IsNullOrWhiteSpace(s));
+            bool ddl = primero != null && primero.Equals("CREATE", StringComparison.OrdinalIgnoreCase);
             int i = 0;
             var salida = new StringBuilder();
             while (i < simbolos.Count)
