@@ -57,8 +57,9 @@ namespace GarvoLin.dbGARDELIX
                 RLeerInv.Close();
                 return Valor;                
             }
-            catch (Exception)
+            catch (Exception Err)
             {
+                ErrorC = "Error." + Err.Message;
                 return Valor;
             }
         }
@@ -122,7 +123,7 @@ namespace GarvoLin.dbGARDELIX
                             A.Impuestos.Traslados = new List<ComprobanteConceptoImpuestosTraslado>();
                             A.Impuestos.Traslados.Add(new ComprobanteConceptoImpuestosTraslado()
                             {
-                                Base = Math.Round(IVAR / (PorcIva / 100), 4, MidpointRounding.AwayFromZero),
+                                Base = A.Importe - A.Descuento,
                                 Impuesto = "002",
                                 TipoFactor = "Tasa",
                                 TasaOCuota = (PorcIva/100).ToString().Replace(",", ".").PadRight(8,'0'),
@@ -235,7 +236,7 @@ namespace GarvoLin.dbGARDELIX
                 }
                 else
                 {
-                    ErrorC = "Error.Datos de la Factura GARDELIXFactD-Conceptos vacios";
+                    ErrorR = "Error.Datos de la Factura GARDELIXFactD-Conceptos vacios";
                 }              
                 RLeerF.Close();
             }

@@ -136,6 +136,7 @@ namespace GarvoLin.Tests
                 Assert.Equal(145.00m, conceptos[0].Descuento);
                 Assert.True(conceptos[0].DescuentoSpecified);
                 Assert.Equal(136.80m, conceptos[0].Impuestos.Traslados[0].Importe);
+                Assert.Equal(855.00m, conceptos[0].Impuestos.Traslados[0].Base);
                 Assert.Equal("0.160000", conceptos[0].Impuestos.Traslados[0].TasaOCuota);
 
                 Assert.Equal("KGM", conceptos[1].ClaveUnidad);
@@ -152,6 +153,18 @@ namespace GarvoLin.Tests
                 var sinDetalle = new GARDELIXFacDet();
                 sinDetalle.LeeConceptos("9999", 16, conexion, conexion1);
                 Assert.StartsWith("Error.Datos de la Factura", sinDetalle.ErrorC);
+
+                try
+                {
+                    Bd.Ejecuta("Insert Into GARDELIXFacDet Values ('1009', 'QUI01', 'SOSA CAUSTICA', '', 'QUIMICO', 1, 100.03, 0, 0)");
+                    var traslado = new GARDELIXFacDet().LeeConceptos("1009", 16, conexion, conexion1)[0].Impuestos.Traslados[0];
+                    Assert.Equal(16.00m, traslado.Importe);
+                    Assert.Equal(100.03m, traslado.Base);
+                }
+                finally
+                {
+                    Bd.Ejecuta("Delete From GARDELIXFacDet Where NumFac = '1009'");
+                }
             }
         }
 

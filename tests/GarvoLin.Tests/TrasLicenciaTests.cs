@@ -109,12 +109,18 @@ namespace GarvoLin.Tests
                 try
                 {
                     var cfd = new GARDELIXFactCobMCFD();
+                    cfd.InsertaCfdi("B", "501", "B", "501", "SELLO", XmlTimbrado(), "||cadena||", "30001000000400002434", "CAJA1", Fecha, 0m, 82.76m,
+                        "UUID-B501", "2019-11-25T10:31:00", "30001000000400002495", "SELLOSAT", "", "2019", "11", "25", "EKU9003173C9_COB_B000501_20191125", Qr, 0, "33", conexion);
                     cfd.InsertaCfdi("A", "501", "A", "501", "SELLO", XmlTimbrado(), "||cadena||", "30001000000400002434", "CAJA1", Fecha, 0m, 82.76m,
                         "UUID-501", "2019-11-25T10:31:00", "30001000000400002495", "SELLOSAT", "", "2019", "11", "25", "EKU9003173C9_COB_A000501_20191125", Qr, 0, "33", conexion);
                     Assert.Equal("", cfd.Error);
                     var leido = new GARDELIXFactCobMCFD();
                     leido.LeeCobro("A", "501", conexion);
                     Assert.Equal("EKU9003173C9_COB_A000501_20191125.pdf", leido.NombreArchivo);
+                    cfd.ActualizaXml("A", "501", "<cfdi:Comprobante />", conexion);
+                    Assert.Equal("", cfd.Error);
+                    Assert.Equal("<cfdi:Comprobante />", Bd.Valor("Select CFDXML From GARDELIXFactCobMCFD Where Serie = 'A'"));
+                    Assert.Equal(XmlTimbrado(), Bd.Valor("Select CFDXML From GARDELIXFactCobMCFD Where Serie = 'B'"));
 
                     var cobro = new GARDELIXFactCobM();
                     cobro.ActualizaCobroM("501", "A", "501", "33", "UUID-501", conexion);
@@ -162,6 +168,7 @@ namespace GarvoLin.Tests
                 Assert.Equal("116.00", v33.Total);
                 Assert.Equal("XAXX010101000", v33.RFCReceptor);
                 Assert.Equal("8D3F2A10-6B7C-4E21-A9D8-0F1E2D3C4B5A", v33.UUID);
+                Assert.Equal("100.00", v33.SubTotal);
                 Assert.Equal("30001000000400002495", v33.NoCertificadoSAT);
                 Assert.Equal("||1.1|8D3F2A10-6B7C-4E21-A9D8-0F1E2D3C4B5A|2019-11-20T09:16:02|bW9ja1NlbGxvQ0ZEMTAwMw==|30001000000400002495||", v33.CadenaOriginal);
 
@@ -176,6 +183,7 @@ namespace GarvoLin.Tests
                 Assert.Equal("3.2", v32.Version);
                 Assert.Equal("B", v32.Serie);
                 Assert.Equal("50", v32.Factura);
+                Assert.Equal("100.00", v32.SubTotal);
                 Assert.Equal("116.00", v32.Total);
                 Assert.Equal("EKU9003173C9", v32.RFCEmisor);
                 Assert.Equal("||1.0|0A1B2C3D-4E5F-6071-8293-A4B5C6D7E8F9|2016-05-10T12:01:00|U0VMTE8=|20001000000100005761||", v32.CadenaOriginal);

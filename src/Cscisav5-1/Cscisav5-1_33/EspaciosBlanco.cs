@@ -11,7 +11,10 @@ namespace GarvoLin
             Resultado = Val.Trim();
             Resultado = Resultado.Replace("\r", " ");
             Resultado = Resultado.Replace("\n", " ");
-            Resultado = Resultado.Replace("  ", " ");
+            while (Resultado.Contains("  "))
+            {
+                Resultado = Resultado.Replace("  ", " ");
+            }
             Resultado = Resultado.Replace(Environment.NewLine, " ");
             return Resultado;
         }

@@ -38,9 +38,9 @@ namespace GarvoLin.dbGARDELIX
         public DateTime FechaFactura;
         public void LeeFactura(string Factura, SqlConnection Coneccion)
         {
+            SqlDataReader MiConsulta = null;
             try
             {
-                SqlDataReader MiConsulta = null;
                 string Comando = "Select Count(*) As NumRows From GARDELIXFac  Where NumFac = @NumFac";
                 SqlCommand Query = new SqlCommand(Comando, Coneccion);
                 Query.Parameters.Add("@NumFac", System.Data.SqlDbType.VarChar).Value = (object)Factura ?? DBNull.Value;
@@ -109,6 +109,7 @@ namespace GarvoLin.dbGARDELIX
             }
             catch (Exception ex)
             {
+                MiConsulta?.Close();
                 Error = "Error." + ex.Message;
             }
         }

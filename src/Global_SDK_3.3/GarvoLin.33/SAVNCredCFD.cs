@@ -13,10 +13,10 @@ namespace GarvoLin.dbGARDELIX
         public bool ExisteFolio;
         public void LeeNCredCFD(string NotaCredito, SqlConnection Coneccion)
         {
+            SqlDataReader MiConsulta = null;
             try
             {
                 Error = "";
-                SqlDataReader MiConsulta = null;
                 string Comando = "Select * From SAVNCredCFD  Where NCredito = @NotaCredito";
                 SqlCommand Query = new SqlCommand(Comando, Coneccion);
                 Query.Parameters.Add("@NotaCredito", System.Data.SqlDbType.VarChar).Value = (object)NotaCredito ?? DBNull.Value;
@@ -34,6 +34,7 @@ namespace GarvoLin.dbGARDELIX
             }
             catch (Exception ex)
             {
+                MiConsulta?.Close();
                 Error = "Error." + ex.Message;
             }
         }

@@ -27,6 +27,7 @@ namespace GarvoLin.dbGARDELIX
 
 
             BaseRegistro = BaseRegistro.OpenSubKey(@"SOFTWARE\ODBC\ODBC.INI\BDSAV5-1");
+            BaseRegistro?.Close();
 
             object ValorRegistro;
 

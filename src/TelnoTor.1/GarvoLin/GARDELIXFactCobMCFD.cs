@@ -25,10 +25,10 @@ namespace GarvoLin.dbGARDELIX
 
                 string sql;
 
-                sql = "Update GARDELIXFactCobCFD Set CFDXml = @Xml " +
+                sql = "Update GARDELIXFactCobMCFD Set CFDXml = @Xml " +
 
                     " Where Serie = @Serie" +
-                    " And NumFac = @NumFac";
+                    " And CobroMultiple = @NumFac";
 
                 FactCUpdateStr = sql;
 
@@ -124,8 +124,9 @@ namespace GarvoLin.dbGARDELIX
 
                 SqlDataReader myReader = null;
                 SqlCommand myCommand = new SqlCommand("Select * From GARDELIXFactCobMCFD" +
-                " Where CobroMultiple = @CobroMultiple ", Coneccion);
+                " Where CobroMultiple = @CobroMultiple And Serie = @Serie ", Coneccion);
                 myCommand.Parameters.Add("@CobroMultiple", System.Data.SqlDbType.VarChar).Value = CobroMultiple ?? "";
+                myCommand.Parameters.Add("@Serie", System.Data.SqlDbType.VarChar).Value = serie ?? "";
 
                 myReader = myCommand.ExecuteReader();
 

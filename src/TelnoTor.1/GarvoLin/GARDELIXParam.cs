@@ -12,10 +12,10 @@ namespace GarvoLin.dbGARDELIX
 
         public void LeeParametros(SqlConnection Coneccion)
         {
+            SqlDataReader MiRegistro = null;
             try
             {
                 Error = "";
-                SqlDataReader MiRegistro = null;
                 SqlCommand MiComando = new SqlCommand("Select * From GARDELIXParam", Coneccion);
                 MiRegistro = MiComando.ExecuteReader();
 
@@ -34,6 +34,7 @@ namespace GarvoLin.dbGARDELIX
             }
             catch (Exception ex)
             {
+                MiRegistro?.Close();
                 Error = "Error." + ex.Message;
             }
         }

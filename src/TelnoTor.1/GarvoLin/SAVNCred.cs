@@ -41,10 +41,10 @@ namespace GarvoLin.dbGARDELIX
         public void LeeNCred (string NotaCredito, SqlConnection Coneccion)
         {
                    
+            SqlDataReader myReader = null;
             try
             {
 
-                SqlDataReader myReader = null;
                 SqlCommand myCommand = new SqlCommand("Select *,CONVERT(VARCHAR(10),Fecha,111)+' '+CONVERT(CHAR(8), GetDate(), 108)+'.000' As FechaC From SAVNCred Where NCredito = @NCredito", Coneccion);
                 myCommand.Parameters.Add("@NCredito", System.Data.SqlDbType.VarChar).Value = NotaCredito ?? "";
                 myReader = myCommand.ExecuteReader();
@@ -102,6 +102,7 @@ namespace GarvoLin.dbGARDELIX
             }
             catch (Exception ex)
             {
+                myReader?.Close();
                 Error = "Error." + ex.Message;
             }
             finally

@@ -78,10 +78,10 @@ namespace GarvoLin
                         NoCertificado = lista[i].Attributes["noCertificado"].Value;
                         Certificado = lista[i].Attributes["certificado"].Value;
                         Total = lista[i].Attributes["total"].Value;
-                        Serie = lista[i].Attributes["serie"].Value;
-                        Factura = lista[i].Attributes["folio"].Value;
-                        Descuento = lista[i].Attributes["descuento"].Value;
-                        SubTotal = lista[i].Attributes["SubTotal"].Value;
+                        Serie = lista[i].Attributes["serie"]?.Value ?? "";
+                        Factura = lista[i].Attributes["folio"]?.Value ?? "";
+                        Descuento = lista[i].Attributes["descuento"]?.Value ?? "";
+                        SubTotal = lista[i].Attributes["subTotal"].Value;
 
                     }
                     else
@@ -91,9 +91,9 @@ namespace GarvoLin
                         NoCertificado = lista[i].Attributes["NoCertificado"].Value;
                         Certificado = lista[i].Attributes["Certificado"].Value;
                         Total = lista[i].Attributes["Total"].Value;
-                        Serie = lista[i].Attributes["Serie"].Value;
-                        Factura = lista[i].Attributes["Folio"].Value;
-                        Descuento = lista[i].Attributes["Descuento"].Value;
+                        Serie = lista[i].Attributes["Serie"]?.Value ?? "";
+                        Factura = lista[i].Attributes["Folio"]?.Value ?? "";
+                        Descuento = lista[i].Attributes["Descuento"]?.Value ?? "";
                         SubTotal = lista[i].Attributes["SubTotal"].Value;
                     }
   

@@ -43,8 +43,9 @@ namespace GarvoLin.dbGARDELIX
                     return ClaveMoneda;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                Error = "Error." + ex.Message;
                 return "";
             }
         }
@@ -93,9 +94,9 @@ namespace GarvoLin.dbGARDELIX
         public void LeeCobroM(string CobroMultiple, SqlConnection Coneccion, SqlConnection Coneccion1)
         {
             string Fecha = "";
+            SqlDataReader DReader = null;
             try
             {
-                SqlDataReader DReader = null;
                 SqlCommand Comando = new SqlCommand("Select *,CONVERT(VARCHAR(10),FechaAlta,111)+' '+CONVERT(CHAR(8), Hora, 108)+'.000' As FechaC,  CONVERT(VARCHAR(10),Fecha,111)+' '+CONVERT(CHAR(8), '12:00:00', 108)+'.000' As FechaPago From GARDELIXFactCobM Where CobroMultiple = @CobroMultiple ", Coneccion);
                 Comando.Parameters.Add("@CobroMultiple", System.Data.SqlDbType.VarChar).Value = CobroMultiple ?? "";
                 DReader = Comando.ExecuteReader();
@@ -130,6 +131,7 @@ namespace GarvoLin.dbGARDELIX
             }
             catch (Exception ex)
             {
+                DReader?.Close();
                 Error = "Error." + ex.Message;
             }
         }

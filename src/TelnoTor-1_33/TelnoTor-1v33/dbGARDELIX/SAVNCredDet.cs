@@ -21,9 +21,9 @@ namespace GarvoLin.dbGARDELIX
             ComprobanteConcepto DatosConcepto = new ComprobanteConcepto();
             List<ComprobanteConcepto> Conceptos = new List<ComprobanteConcepto>();
 
+            SqlDataReader DReader = null;
             try
             {
-                SqlDataReader DReader = null;
                 SqlCommand Comando = new SqlCommand("Select *,CONVERT(VARCHAR(10),Fecha,111)+' '+CONVERT(CHAR(8), GetDate(), 108)+'.000' As FechaC From SAVNCred Where NCredito = @NCredito", Coneccion);
                 Comando.Parameters.Add("@NCredito", System.Data.SqlDbType.VarChar).Value = NotaCredito ?? "";
                 DReader = Comando.ExecuteReader();
@@ -67,6 +67,7 @@ namespace GarvoLin.dbGARDELIX
             }
             catch (Exception ex)
             {
+                DReader?.Close();
                 ErrorC = "Error." + ex.Message;
                 return Conceptos;
             }
@@ -77,9 +78,9 @@ namespace GarvoLin.dbGARDELIX
             ComprobanteImpuestosTraslado DatosImpuestos = new ComprobanteImpuestosTraslado();
             List<ComprobanteImpuestosTraslado> Impuestos = new List<ComprobanteImpuestosTraslado>();
 
+            SqlDataReader DReader = null;
             try
             {
-                SqlDataReader DReader = null;
                 SqlCommand Comando = new SqlCommand("Select *,CONVERT(VARCHAR(10),Fecha,111)+' '+CONVERT(CHAR(8), GetDate(), 108)+'.000' As FechaC From SAVNCred Where NCredito = @NCredito", Coneccion);
                 Comando.Parameters.Add("@NCredito", System.Data.SqlDbType.VarChar).Value = NotaCredito ?? "";
                 DReader = Comando.ExecuteReader();
@@ -104,6 +105,7 @@ namespace GarvoLin.dbGARDELIX
             }
             catch (Exception ex)
             {
+                DReader?.Close();
                 ErrorI = "Error." + ex.Message;
                 return Impuestos;
             }
@@ -111,13 +113,13 @@ namespace GarvoLin.dbGARDELIX
 
         public void ReemplazaDescripcion(string NotaCredito, string ArchivoXml, SqlConnection Coneccion)
         {
+            SqlDataReader DReader = null;
             try
             {
                 ErrorR = "";
                 string DescFac = "";
                 string DescXml = "";
                 Globales glb = new Globales();
-                SqlDataReader DReader = null;
                 SqlCommand Comando = new SqlCommand("Select * From SAVNCred Where NCredito = @NCredito", Coneccion);
                 Comando.Parameters.Add("@NCredito", System.Data.SqlDbType.VarChar).Value = NotaCredito ?? "";
                 DReader = Comando.ExecuteReader();
@@ -137,12 +139,13 @@ namespace GarvoLin.dbGARDELIX
                 }
                 else
                 {
-                    ErrorC = "Error.Datos de la Nota de Crédito SAVNCred-Conceptos vacios";
+                    ErrorR = "Error.Datos de la Nota de Crédito SAVNCred-Conceptos vacios";
                 }
                 DReader.Close();
             }
             catch (Exception ex)
             {
+                DReader?.Close();
                 ErrorR = "Error. " + ex.Message;
             }
         }
