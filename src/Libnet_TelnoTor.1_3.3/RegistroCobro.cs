@@ -19,6 +19,9 @@ namespace GarvoLin
         public bool GeneraCobro(string[] args)
         {
             StrWrite Log = new StrWrite();
+            SqlConnection MiCon = new SqlConnection("");
+            SqlConnection MiCon2 = new SqlConnection("");
+            SqlConnection MiCon3 = new SqlConnection("");
             try
             {
                 string aBase;
@@ -103,9 +106,6 @@ namespace GarvoLin
                 }
 
                 Conn.LeeBaseDeDatos(Globales.MiConeccionS, aBase);
-                SqlConnection MiCon = new SqlConnection("");
-                SqlConnection MiCon2 = new SqlConnection("");
-                SqlConnection MiCon3 = new SqlConnection("");
                 if (Conn.Error != "")
                 {
                     Log.WriteStr("CM:" + aCobroMultiple + ".No se ha podido establecer el ODBC de la Base." + Conn.Error, RutaTemplates);
@@ -417,7 +417,7 @@ namespace GarvoLin
                     CFDPago.DoctoRelacionado = new List<PagosPagoDoctoRelacionado>();
 
                     SqlDataReader DR6 = null;
-                    SqlCommand Com6 = new SqlCommand("Select Sum(A.Monto) As MontoTotal From GARDELIXFacPago A , GARDELIXFac B "+
+                    SqlCommand Com6 = new SqlCommand("Select IsNull(Sum(A.Monto),0) As MontoTotal From GARDELIXFacPago A , GARDELIXFac B "+
                         "   Where A.NumFac = B.NumFac " +
                         "     And A.CobroMultiple = @CobroMultiple ", MiCon3);
                     Com6.Parameters.AddWithValue("@CobroMultiple", aCobroMultiple);
@@ -559,6 +559,7 @@ namespace GarvoLin
 
                     newImage = System.Drawing.Image.FromFile(RutaCobros + UUID + ".jpg");
                     QR = FE.imageToByteArrayjpeg(newImage);
+                    newImage.Dispose();
                     Log.WriteStr("CM:" + aCobroMultiple + ".Cobro Multiple generado: " + aSerie + "-" + aCobroMultiple, RutaTemplates);
 
                     FCDCFD.InsertaCfdi(aSerie,
@@ -587,6 +588,7 @@ namespace GarvoLin
                     if (FCDCFD.Error != "")
                     {
                         Log.WriteStr("CM:" + aCobroMultiple + ".Error al insertar información en GARDELIXFactCobMCFD." + FCDCFD.Error, RutaTemplates);
+                        Error += FCDCFD.Error;
                     }
 
                     FC.ActualizaCobroM(aCobroMultiple,
@@ -595,12 +597,14 @@ namespace GarvoLin
                     if (FC.Error != "")
                     {
                         Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar el Cobro Múltiple." + FC.Error, RutaTemplates);
+                        Error += FC.Error;
                     }
 
                     FacS.ActualizaFacSerie(aSerie, FolioCob, MiCon);
                     if (FacS.Error != "")
                     {
                         Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar las Series." + FacS.Error, RutaTemplates);
+                        Error += FacS.Error;
                     }
 
                     Log.WriteStr("CM:" + aCobroMultiple + ".Se ha generado el Sello de forma correcta", RutaTemplates);
@@ -649,6 +653,7 @@ namespace GarvoLin
                             }
                             newImage = System.Drawing.Image.FromFile(RutaCobros + UUID + ".jpg");
                             QR = FE.imageToByteArrayjpeg(newImage);
+                            newImage.Dispose();
                             Log.WriteStr("CM:" + aCobroMultiple + ".Cobro Multiple generado: " + SerieCob + "-" + aCobroMultiple, RutaTemplates);
 
                             FCDCFD.InsertaCfdi(aSerie,
@@ -677,6 +682,7 @@ namespace GarvoLin
                             if (FCDCFD.Error != "")
                             {
                                 Log.WriteStr("CM:" + aCobroMultiple + ".Error al insertar información en GARDELIXFactCobMCFD." + FCDCFD.Error, RutaTemplates);
+                                Error += FCDCFD.Error;
                             }
 
                             FC.ActualizaCobroM(aCobroMultiple,
@@ -685,20 +691,23 @@ namespace GarvoLin
                             if (FC.Error != "")
                             {
                                 Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar el Cobro Múltiple." + FC.Error, RutaTemplates);
+                                Error += FC.Error;
                             }
 
                             FacS.ActualizaFacSerie(aSerie, FolioCob, MiCon);
                             if (FacS.Error != "")
                             {
                                 Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar las Series." + FacS.Error, RutaTemplates);
+                                Error += FacS.Error;
                             }
                             Log.WriteStr("CM:" + aCobroMultiple + ".Se ha generado el Sello repetido de forma correcta", RutaTemplates);
                             Log.WriteStr("---------------------------------------------------------------------------", RutaTemplates);
-                            return true;
+                            return Error == "";
                         }
                         catch (Exception e)
                         {
                             Log.WriteStr("Error:"+e.ToString(), RutaTemplates);
+                            Error = e.Message;
                             return false;
                         }
                     }
@@ -707,13 +716,19 @@ namespace GarvoLin
                     return false;
 
                 }
-                return true;
+                return Error == "";
             }
 
             catch (Exception EE)
             {
                 Error = EE.Message;
                 return false;
+            }
+            finally
+            {
+                MiCon.Dispose();
+                MiCon2.Dispose();
+                MiCon3.Dispose();
             }
         }
 

@@ -13,6 +13,7 @@ namespace GarvoLin
                                   string UUID, string TipoDocumento, string TotalLetra, string Vendedor, string Referencia, string Comentario, string Telefono, string Telefono1,
                                   string CFDDirectorioAPI, string Regalos, string Cliente, string FolioDocumento, string Descuento, string OrdCompra, string TipoCliente, string ClasificacionCliente )
         {
+            Error = "";
             EspecialesPdf miEspecialesPDF = new EspecialesPdf();
             bool res = EspecialesPdf.GeneraCBBjpeg(RFCEmisor, RFCReceptor, (double)Total, UUID, ubicacion + UUID + ".jpg");
             if( res == true )
@@ -40,6 +41,7 @@ namespace GarvoLin
             }
             else
             {
+                CodigoQR = null;
                 Error = "No se generó el Código Bidimensional";
             }
         }
@@ -54,6 +56,7 @@ namespace GarvoLin
             }
             else 
             {
+                CodigoQR = null;
                 return CodigoQR;
             }
         }
@@ -68,6 +71,7 @@ namespace GarvoLin
             }
             else
             {
+                CodigoQR = null;
                 return CodigoQR;
             }
         }

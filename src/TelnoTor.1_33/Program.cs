@@ -700,29 +700,33 @@ namespace GarvoLin
                         switch (Tipo)
                         {
                             case 1:
-                                CFD.InsertaCfdi(NumFac, SerieCFD, FolioFacturaC.ToString(), sello, xmlAutorizado, cadenaOriginalSAT, noCertificado, FechaEmision, comprobante.Fecha, comprobante.Total,
+                                CFD.InsertaCfdi(NumFac, SerieCFD, FolioFacturaC.ToString(), sello, xmlAutorizado, cadenaOriginalSAT, noCertificado, UserId, comprobante.Fecha, comprobante.Total,
                                     comprobante.Impuestos.TotalImpuestosTrasladados, UUID, FechaTimbrado, noCertificadoSAT, selloSAT, comprobanteEmisor.Rfc, Archivo, Img, Conexion);
                                 if (CFD.Error != "")
                                 {
                                     miFile.WriteStr("Error al insertar información en GARDELIXFacCFD." + CFD.Error, Ruta);
+                                    Environment.ExitCode = 1;
                                 }
                                 Facturas.ActualizaFactura(NumFac, SerieCFD, FolioFacturaC.ToString(), CFDIVersion, UUID, Conexion);
                                 if (Facturas.Error != "")
                                 {
                                     miFile.WriteStr("Error al actualizar la Factura." + Facturas.Error, Ruta);
+                                    Environment.ExitCode = 1;
                                 }
                                 break;
                             case 4:
-                                NCreditoCFD.InsertaCfdi(NCredito, SerieCFD, FolioFacturaC.ToString(), sello, xmlAutorizado, cadenaOriginalSAT, noCertificado, FechaEmision, comprobante.Fecha, comprobante.Total,
+                                NCreditoCFD.InsertaCfdi(NCredito, SerieCFD, FolioFacturaC.ToString(), sello, xmlAutorizado, cadenaOriginalSAT, noCertificado, UserId, comprobante.Fecha, comprobante.Total,
                                     comprobante.Impuestos.TotalImpuestosTrasladados, UUID, FechaTimbrado, noCertificadoSAT, selloSAT, comprobanteEmisor.Rfc, Archivo, Img, Conexion);
                                 if (NCreditoCFD.Error != "")
                                 {
                                     miFile.WriteStr("Error al insertar información en SAVNCredCFD." + NCreditoCFD.Error, Ruta);
+                                    Environment.ExitCode = 1;
                                 }
                                 NCredito2.ActualizaNCred(NCredito, SerieCFD, FolioFacturaC.ToString(), CFDIVersion, Conexion);
                                 if (NCredito2.Error != "")
                                 {
                                     miFile.WriteStr("Error al actualizar la Nota de Crédito." + NCredito2.Error, Ruta);
+                                    Environment.ExitCode = 1;
                                 }
                                 break;
                             default:
@@ -732,6 +736,7 @@ namespace GarvoLin
                         if (Serie2.Error != "")
                         {
                             miFile.WriteStr("Error al actualizar las Series." + Serie2.Error, Ruta);
+                            Environment.ExitCode = 1;
                         }
                         miFile.WriteStr("Se ha generado el Sello de forma correcta", Ruta);
                         miFile.WriteStr("", Ruta);

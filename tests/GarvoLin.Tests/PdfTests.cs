@@ -30,6 +30,26 @@ namespace GarvoLin.Tests
             }
         }
 
+        [Fact]
+        public void ConstruirQRNoDevuelveElCodigoAnteriorSiFalla()
+        {
+            Environment.CurrentDirectory = AppDomain.CurrentDomain.BaseDirectory;
+            string carpeta = Path.Combine(Path.GetTempPath(), "garvolin-qr-" + Guid.NewGuid().ToString("N")) + "/";
+            Directory.CreateDirectory(carpeta);
+            var pdf = new PrintPdf();
+            try
+            {
+                Assert.NotNull(pdf.ConstruirQRjpeg("EKU9003173C9", "XAXX010101000", 116.00m, "UUID-1", carpeta));
+                Assert.Null(pdf.ConstruirQRjpeg("EKU9003173C9", "XAXX010101000", 116.00m, "UUID-2", carpeta + "no-existe/"));
+                Assert.NotNull(pdf.ConstruirQRbmp("EKU9003173C9", "XAXX010101000", 116.00m, "UUID-1", carpeta));
+                Assert.Null(pdf.ConstruirQRbmp("EKU9003173C9", "XAXX010101000", 116.00m, "UUID-2", carpeta + "no-existe/"));
+            }
+            finally
+            {
+                Directory.Delete(carpeta, true);
+            }
+        }
+
         private static void Construye(string carpeta, string xml, int tipo, string xsl, string tipoDocumento, string folio, string concepto, string uuid)
         {
             string nombre = "EKU9003173C9_" + tipo;

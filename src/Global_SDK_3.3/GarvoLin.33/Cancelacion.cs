@@ -38,6 +38,8 @@ namespace GarvoLin
         public bool GeneraCancelacion(string[] args)
         {
             Error = "";
+            SqlConnection Coneccion = new SqlConnection("");
+            SqlConnection Coneccion2 = new SqlConnection("");
 
             try
             {
@@ -83,8 +85,6 @@ namespace GarvoLin
                 Str.WriteStr(" Base:" + Base + " TipoComprobante:" + Serie + " " + LeyendaProceso + " UserId:" + UserId + " CFDICertificadoPass: Ok  Tipo: " + Tipo.ToString(), R);
                 Conexion Conexion = new Conexion();
                 Conexion.LeeBaseDeDatos(Globales.MiConeccionS, Base);
-                SqlConnection Coneccion = new SqlConnection("");
-                SqlConnection Coneccion2 = new SqlConnection("");
                 if (Conexion.Error != "")
                 {
                     Str.WriteStr("No se ha podido establecer el ODBC de la Base." + Conexion.Error, R);
@@ -170,6 +170,7 @@ namespace GarvoLin
                         break;
                 }
 
+                FolioFacturaArchivo = FolioDocumentoC.ToString().PadLeft(6, '0');
                 NombreArchivo = NombreArchivo.Replace(".pdf", ".xml");
                 Xml.LeeXml(RutaArchivo + NombreArchivo);
 
@@ -338,6 +339,11 @@ namespace GarvoLin
             {
                 Error = err.Message;
                 return false;
+            }
+            finally
+            {
+                Coneccion.Dispose();
+                Coneccion2.Dispose();
             }
             return false;
         }

@@ -153,6 +153,7 @@ namespace GarvoLin
             }
             catch (Exception e)
             {
+                Str.WriteStr(e.Message, "CFDILog.txt");
                 return false;
             }
         }
