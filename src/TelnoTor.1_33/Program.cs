@@ -38,7 +38,6 @@ namespace GarvoLin
             string Dia = "";
             string SerieCFD = "";
             string CFDCertificado = "";
-            string FechaEmision = "";
             string CFDLlavePrivada = "";
             string xmlAutorizado = "";
             string Directorio = "";
