@@ -8,7 +8,7 @@ namespace GarvoLin
     class Cancelacion
     {
         StrWrite Str = new StrWrite();
-        string R = Globales.R;
+        string ArchivoLog = Globales.ArchivoLog;
         Globales globales = new Globales();
         private string Base = "";
         private string Serie = "";
@@ -82,17 +82,17 @@ namespace GarvoLin
                     Error = "No se tienen los parametros necesarios para el proceso." + err.Message;
                     return false;
                 }
-                Str.WriteStr(" Base:" + Base + " TipoComprobante:" + Serie + " " + LeyendaProceso + " UserId:" + UserId + " CFDICertificadoPass: Ok  Tipo: " + Tipo.ToString(), R);
+                Str.WriteStr(" Base:" + Base + " TipoComprobante:" + Serie + " " + LeyendaProceso + " UserId:" + UserId + " CFDICertificadoPass: Ok  Tipo: " + Tipo.ToString(), ArchivoLog);
                 Conexion Conexion = new Conexion();
                 Conexion.LeeBaseDeDatos(Globales.MiConeccionS, Base);
                 if (Conexion.Error != "")
                 {
-                    Str.WriteStr("No se ha podido establecer el ODBC de la Base." + Conexion.Error, R);
+                    Str.WriteStr("No se ha podido establecer el ODBC de la Base." + Conexion.Error, ArchivoLog);
                     Environment.Exit(1);
                 }
                 else
                 {
-                    Str.WriteStr(Conexion.BaseValor, R);
+                    Str.WriteStr(Conexion.BaseValor, ArchivoLog);
                     Coneccion = new SqlConnection(Conexion.MiConeccionS2);
                     Coneccion2 = new SqlConnection(Conexion.MiConeccionS2);
                     try
@@ -104,7 +104,7 @@ namespace GarvoLin
                     }
                     catch (Exception err)
                     {
-                        Str.WriteStr("No se ha podido establecer la conexión con el servidor." + err.Message, R);
+                        Str.WriteStr("No se ha podido establecer la conexión con el servidor." + err.Message, ArchivoLog);
                         Coneccion.Close();
                         Coneccion.Dispose();
                         Coneccion2.Close();
@@ -136,7 +136,7 @@ namespace GarvoLin
                 Xml Xml = new Xml();
                 GARDELIXParam.LeeParametros(Coneccion);
                 RutaArchivo = GARDELIXParam.RutaArchivos + "\\";
-                Str.WriteStr("RutaArchivo:" + RutaArchivo, R);
+                Str.WriteStr("RutaArchivo:" + RutaArchivo, ArchivoLog);
                 switch (Tipo)
                 {
                     case 10:
@@ -183,11 +183,11 @@ namespace GarvoLin
                     CFDDirectorio = GARDELIXFacSerie.CFDDirectorio + "\\";
                     CFDCertificado = GARDELIXFacSerie.CFDCertificado;
                     CFDLlavePrivada = GARDELIXFacSerie.CFDLlavePrivada;
-                    Str.WriteStr("RFC: " + GARDELIXFacSerie.RFCC + " Serie:" + SerieC, R);
+                    Str.WriteStr("RFC: " + GARDELIXFacSerie.RFCC + " Serie:" + SerieC, ArchivoLog);
                 }
                 else
                 {
-                    Str.WriteStr(GARDELIXFacSerie.Error, R);
+                    Str.WriteStr(GARDELIXFacSerie.Error, ArchivoLog);
                     Coneccion.Close();
                     Coneccion.Dispose();
                     return false;
@@ -206,7 +206,7 @@ namespace GarvoLin
                     bool Existe = System.IO.Directory.Exists(CFDDirectorio);
                     if (Existe == false)
                     {
-                        Str.WriteStr("No existen la Ruta:" + CFDDirectorio, R);
+                        Str.WriteStr("No existen la Ruta:" + CFDDirectorio, ArchivoLog);
                     }
                     if (CFDDirectorio != "" && Existe == true)
                     {
@@ -221,7 +221,7 @@ namespace GarvoLin
                         }
                         catch (Exception err)
                         {
-                            Str.WriteStr("Error al Leer el Certificado." + err.Message, R);
+                            Str.WriteStr("Error al Leer el Certificado." + err.Message, ArchivoLog);
                             Coneccion.Close();
                             Coneccion.Dispose();
                             Environment.Exit(1);
@@ -229,7 +229,7 @@ namespace GarvoLin
                     }
                     else
                     {
-                        Str.WriteStr("No existen los datos del Certificado para generar El Sello Digital", R);
+                        Str.WriteStr("No existen los datos del Certificado para generar El Sello Digital", ArchivoLog);
                         Coneccion.Close();
                         Coneccion.Dispose();
                         Environment.Exit(1);
@@ -237,8 +237,8 @@ namespace GarvoLin
                 }
                 else
                 {
-                    Str.WriteStr("Error. Error al Leer Los Folios.", R);
-                    Str.WriteStr(globales.Error, R);
+                    Str.WriteStr("Error. Error al Leer Los Folios.", ArchivoLog);
+                    Str.WriteStr(globales.Error, ArchivoLog);
                     Coneccion.Close();
                     Coneccion.Dispose();
                     return false;
@@ -261,7 +261,7 @@ namespace GarvoLin
                 {
                     try
                     {
-                        Str.WriteStr("Cancela Comprobante", R);
+                        Str.WriteStr("Cancela Comprobante", ArchivoLog);
                         //Cancela CFDI v3.3
                         if (Xml.Version == "3.3") { 
                             Scisa.eFact.SDK3.CFDI.Comprobante comprobante =
@@ -277,7 +277,7 @@ namespace GarvoLin
 
                             Respuesta = Scisa.eFact.SDK.eFact.CancelarComprobante(Licencia, certificadoSelloDigital, comprobante);
                         }
-                        Str.WriteStr("Cadena de Respuesta. " + Respuesta, R);
+                        Str.WriteStr("Cadena de Respuesta. " + Respuesta, ArchivoLog);
 
                         if (Respuesta.IndexOf("<EstatusUUID>201</EstatusUUID>") != -1)
                         {
@@ -305,17 +305,17 @@ namespace GarvoLin
 
                             if (Tipo == 40)
                             {
-                                Str.WriteStr("Nota de Crédito cancelada: " + SerieC + "-" + FolioFacturaArchivo, R);
+                                Str.WriteStr("Nota de Crédito cancelada: " + SerieC + "-" + FolioFacturaArchivo, ArchivoLog);
                             }
                             else
                             {
-                                Str.WriteStr("Factura cancelada: " + SerieC + "-" + FolioFacturaArchivo, R);
+                                Str.WriteStr("Factura cancelada: " + SerieC + "-" + FolioFacturaArchivo, ArchivoLog);
                             }
                             return true;
                         }
                         else
                         {
-                            Str.WriteStr("Error al Cancelar el Documento." + Respuesta, R);
+                            Str.WriteStr("Error al Cancelar el Documento." + Respuesta, ArchivoLog);
                             Coneccion.Close();
                             Coneccion.Dispose();
                             return false;
@@ -323,7 +323,7 @@ namespace GarvoLin
                     }
                     catch (Exception err)
                     {
-                        Str.WriteStr("Error al cancelar el Cfdi." + err.Message, R);
+                        Str.WriteStr("Error al cancelar el Cfdi." + err.Message, ArchivoLog);
                         Coneccion.Close();
                         Coneccion.Dispose();
                         return false;
@@ -331,7 +331,7 @@ namespace GarvoLin
                 }//Folio existente
                 else
                 {
-                    Str.WriteStr("No existe el Folio del Documento a cancelar", R);
+                    Str.WriteStr("No existe el Folio del Documento a cancelar", ArchivoLog);
                 }
 
             }

@@ -97,14 +97,11 @@ namespace GarvoLin
 
         }
 
-        public void ReemplazaCaracter(string Caracter, string ArchivoXml, string R)
+        public void ReemplazaCaracter(string Texto, string ArchivoXml, string Reemplazo)
         {
-            string pathI = ArchivoXml;
-            StrWrite S = new StrWrite();
-
-            string text = File.ReadAllText(pathI);
-            text = text.Replace(Caracter, R);
-            File.WriteAllText(pathI, text);
+            string text = File.ReadAllText(ArchivoXml);
+            text = text.Replace(Texto, Reemplazo);
+            File.WriteAllText(ArchivoXml, text);
 
         }
 
@@ -170,7 +167,7 @@ namespace GarvoLin
         public static string VersionFecha = "21 - Noviembre - 2019";
         public static bool TestMode = false;
         public static string Msj = "Generando Factura Electrónica versión 3.3 \"e-Fact SCISA CFDI 3.2\" de Software Quavoto GARDELIX5-1.";
-        public static string R = "CFDILog_33.txt";
+        public static string ArchivoLog = "CFDILog_33.txt";
         public static string CFDIVersion = "33";
     }
 }

@@ -14,7 +14,7 @@ namespace GarvoLin
         static void Main(string[] args)
         {
             StrWrite miFile = new StrWrite();
-            string Ruta = Globales.R;
+            string Ruta = Globales.ArchivoLog;
             Globales miGLobales = new Globales();
             bool TestMode = Globales.TestMode;
             string CFDIVersion = Globales.CFDIVersion;

@@ -30,7 +30,7 @@ namespace GarvoLin
                 string aUserId;
                 string aCFDICertificadoPass;
 
-                string RutaTemplates;
+                string ArchivoLog;
                 string RutaCobros;
                 string CFDDirectorio;
                 string CFDCertificado;
@@ -41,7 +41,7 @@ namespace GarvoLin
 
                 bool TestMode;
 
-                RutaTemplates = Globales.R;
+                ArchivoLog = Globales.ArchivoLog;
                 TestMode = Globales.TestMode;
                 Globales GP = new Globales();
                 CFDIVersion = Globales.CFDIVersion;
@@ -97,7 +97,7 @@ namespace GarvoLin
                     aCFDICertificadoPass = args[4].ToString();
                     aTipo = Convert.ToInt32(args[5]);
                     Log.WriteStr("CM:" + aCobroMultiple + ",CobroMultiple:" + aCobroMultiple + " Base:" + aBase + " Serie:" + aSerie +
-                        " CobroMultiple:" + aCobroMultiple + " UserId:" + aUserId + " CFDICertificadoPass: ****" + " Tipo: " + aTipo.ToString(), RutaTemplates);
+                        " CobroMultiple:" + aCobroMultiple + " UserId:" + aUserId + " CFDICertificadoPass: ****" + " Tipo: " + aTipo.ToString(), ArchivoLog);
                 }
                 catch (Exception ex)
                 {
@@ -108,11 +108,11 @@ namespace GarvoLin
                 Conn.LeeBaseDeDatos(Globales.MiConeccionS, aBase);
                 if (Conn.Error != "")
                 {
-                    Log.WriteStr("CM:" + aCobroMultiple + ".No se ha podido establecer el ODBC de la Base." + Conn.Error, RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".No se ha podido establecer el ODBC de la Base." + Conn.Error, ArchivoLog);
                     Error = "CobroMultiple:" + aCobroMultiple + ".No se ha podido establecer el ODBC de la Base." + Conn.Error;
                     return false;
                 }
-                Log.WriteStr("CM:" + aCobroMultiple + "." + Conn.BaseValor, RutaTemplates);
+                Log.WriteStr("CM:" + aCobroMultiple + "." + Conn.BaseValor, ArchivoLog);
 
                 MiCon = new SqlConnection(Conn.MiConeccionS2);
                 MiCon2 = new SqlConnection(Conn.MiConeccionS2);
@@ -131,7 +131,7 @@ namespace GarvoLin
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteStr("CM:" + aCobroMultiple + ".No se ha podido establecer la conexión con el servidor." + ex.Message, RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".No se ha podido establecer la conexión con el servidor." + ex.Message, ArchivoLog);
 
                     MiCon.Close();
                     MiCon.Dispose();
@@ -170,12 +170,12 @@ namespace GarvoLin
                 EspecialesPdf FE = new EspecialesPdf();
                 EspaciosBlanco Esp = new EspaciosBlanco();
 
-                Log.WriteStr("CM:" + aCobroMultiple + ".VersionAPI:" + Globales.VersionFecha + " DBVersionFecha: NA, CFDI 3.3",RutaTemplates); 
+                Log.WriteStr("CM:" + aCobroMultiple + ".VersionAPI:" + Globales.VersionFecha + " DBVersionFecha: NA, CFDI 3.3",ArchivoLog); 
 
                 Para.LeeParametros(MiCon);
                 if (Para.Error != "")
                 {
-                    Log.WriteStr("CM:" + aCobroMultiple + "." + Para.Error, RutaTemplates); 
+                    Log.WriteStr("CM:" + aCobroMultiple + "." + Para.Error, ArchivoLog); 
                     MiCon.Close();
                     MiCon.Dispose();
                     Error = Para.Error;
@@ -204,11 +204,11 @@ namespace GarvoLin
                         RutaXML = FacS.CFDDirectorioAPI + "\\";
                         CFDCertificado = FacS.CFDCertificado;
                         CFDLlavePrivada = FacS.CFDLlavePrivada;
-                        Log.WriteStr("CM:" + aCobroMultiple + ".RFC: " + CFDEmi.Rfc, RutaTemplates);
+                        Log.WriteStr("CM:" + aCobroMultiple + ".RFC: " + CFDEmi.Rfc, ArchivoLog);
                     }
                     else
                     {
-                        Log.WriteStr("CM:" + aCobroMultiple + ".savfacserie.LeeGARDELIXFacSerie.Error al leer los folios de la serie." + FacS.Error, RutaTemplates);
+                        Log.WriteStr("CM:" + aCobroMultiple + ".savfacserie.LeeGARDELIXFacSerie.Error al leer los folios de la serie." + FacS.Error, ArchivoLog);
                         MiCon.Close();
                         MiCon.Dispose();
                         Error = FacS.Error;
@@ -218,8 +218,8 @@ namespace GarvoLin
                 }
                 catch (Exception EE)
                 {
-                    Log.WriteStr("CM:" + aCobroMultiple + ".Error al leer los folios de la serie." + EE.Message, RutaTemplates);
-                    Log.WriteStr("CM:" + aCobroMultiple + "." + EE.Message, RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".Error al leer los folios de la serie." + EE.Message, ArchivoLog);
+                    Log.WriteStr("CM:" + aCobroMultiple + "." + EE.Message, ArchivoLog);
                     MiCon.Close();
                     MiCon.Dispose();
 
@@ -242,7 +242,7 @@ namespace GarvoLin
                     bool ExisteDirectorio = Directory.Exists(CFDDirectorio);
                     if (!ExisteDirectorio)
                     {
-                        Log.WriteStr("CM:" + aCobroMultiple + ".No existen la Ruta:" + CFDDirectorio, RutaTemplates);
+                        Log.WriteStr("CM:" + aCobroMultiple + ".No existen la Ruta:" + CFDDirectorio, ArchivoLog);
                     }
                     if (CFDDirectorio != "" && ExisteDirectorio)
                     {
@@ -253,7 +253,7 @@ namespace GarvoLin
                         }
                         catch (Exception EE)
                         {
-                            Log.WriteStr("CM:" + aCobroMultiple + ".Error al Leer el Certificado." + EE.Message, RutaTemplates);
+                            Log.WriteStr("CM:" + aCobroMultiple + ".Error al Leer el Certificado." + EE.Message, ArchivoLog);
                             MiCon.Close();
                             MiCon.Dispose();
                             Error = "Error al Leer el Certificado." + EE.Message;
@@ -262,7 +262,7 @@ namespace GarvoLin
                     }
                     else
                     {
-                        Log.WriteStr("CM:" + aCobroMultiple + ".No existen los datos del Certificado para generar El Sello Digital", RutaTemplates);
+                        Log.WriteStr("CM:" + aCobroMultiple + ".No existen los datos del Certificado para generar El Sello Digital", ArchivoLog);
                         MiCon.Close();
                         MiCon.Dispose();
                         Error = "CobroMultiple:" + aCobroMultiple + ".No existen los datos del Certificado para generar El Sello Digital";
@@ -271,11 +271,11 @@ namespace GarvoLin
                 }
                 else
                 {
-                    Log.WriteStr("CM:" + aCobroMultiple + ".savfacserief.LeeGARDELIXFacSerieF. Error al Leer la llave.", RutaTemplates);
-                    Log.WriteStr("CM:" + aCobroMultiple + "." + FacSF.Error, RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".savfacserief.LeeGARDELIXFacSerieF. Error al Leer la llave.", ArchivoLog);
+                    Log.WriteStr("CM:" + aCobroMultiple + "." + FacSF.Error, ArchivoLog);
 
-                    Log.WriteStr("CM: SerieC: " + SerieCob, RutaTemplates);
-                    Log.WriteStr("CM: FolioC: " + FolioCob, RutaTemplates);
+                    Log.WriteStr("CM: SerieC: " + SerieCob, ArchivoLog);
+                    Log.WriteStr("CM: FolioC: " + FolioCob, ArchivoLog);
 
                     MiCon.Close();
                     MiCon.Dispose();
@@ -336,7 +336,7 @@ namespace GarvoLin
                     }
                     else
                     {
-                        Log.WriteStr("CM:" + aCobroMultiple + ".savfactcobm.LeeCobroM." + FC.Error, RutaTemplates);
+                        Log.WriteStr("CM:" + aCobroMultiple + ".savfactcobm.LeeCobroM." + FC.Error, ArchivoLog);
                         MiCon.Close();
                         MiCon.Dispose();
                         Error = FC.Error;
@@ -345,7 +345,7 @@ namespace GarvoLin
                 }
                 catch (Exception ex)
                 {
-                    Log.WriteStr("CM:" + aCobroMultiple + ".savfactcobm.LeeCobroM." + ex.Message, RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".savfactcobm.LeeCobroM." + ex.Message, ArchivoLog);
                     MiCon.Close();
                     MiCon.Dispose();
                     Error = ex.Message;
@@ -395,7 +395,7 @@ namespace GarvoLin
                 }
                 else
                 {
-                    Log.WriteStr("CM:" + aCobroMultiple + ".savcliente.LeeCliente:" + Cli.Error, RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".savcliente.LeeCliente:" + Cli.Error, ArchivoLog);
                     MiCon.Close();
                     MiCon.Dispose();
                     Error = Cli.Error;
@@ -440,7 +440,7 @@ namespace GarvoLin
                     DR6 = Com6.ExecuteReader();
                     if (DR6.HasRows)
                     {
-                        Log.WriteStr("CM:" + aCobroMultiple + ".Inicia Ciclo Cobros", RutaTemplates);
+                        Log.WriteStr("CM:" + aCobroMultiple + ".Inicia Ciclo Cobros", ArchivoLog);
                         ///////// CICLO COBROS RELACIONADOS ////////
                         while (DR6.Read())
                         {
@@ -477,12 +477,12 @@ namespace GarvoLin
                             catch (Exception EE)
                             {
                                 Error = EE.Message;
-                                Log.WriteStr("CM:" + aCobroMultiple + ".Error en Ciclo Cobros Relacionados." + Error, RutaTemplates);
+                                Log.WriteStr("CM:" + aCobroMultiple + ".Error en Ciclo Cobros Relacionados." + Error, ArchivoLog);
                                 return false;
                             }
                         }
                         CFD.AgregarComplementoPagos(CFDPagos);
-                        Log.WriteStr("CM:" + aCobroMultiple + ".Término de Ciclo Cobros", RutaTemplates);
+                        Log.WriteStr("CM:" + aCobroMultiple + ".Término de Ciclo Cobros", ArchivoLog);
                     }
                     else
                     {
@@ -491,13 +491,13 @@ namespace GarvoLin
                         return false;
                     }
                     DR6.Close();
-                    Log.WriteStr("CM:" + aCobroMultiple + ".Fin Ciclo Cobros", RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".Fin Ciclo Cobros", ArchivoLog);
                 }
 
                 catch (Exception EE)
                 {
                     Error = EE.Message;
-                    Log.WriteStr("CM:" + aCobroMultiple + ".Error Cobros Relacionados." + Error, RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".Error Cobros Relacionados." + Error, ArchivoLog);
                     return false;
                 }
 
@@ -507,7 +507,7 @@ namespace GarvoLin
 
                 try
                 {
-                    Log.WriteStr("CM:" + aCobroMultiple + ".Firmado del Comprobante", RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".Firmado del Comprobante", ArchivoLog);
 
                     if (TestMode)
                     {
@@ -521,13 +521,13 @@ namespace GarvoLin
                     xml = comprobante.Serialize(false);
                     comprobante.GuardarArchivo(RutaCobros + w + ".xml", false);
 
-                    Log.WriteStr("CM:" + aCobroMultiple + ".Timbrado del Comprobante", RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".Timbrado del Comprobante", ArchivoLog);
                     comprobanteConTimbreFiscalDigital = Scisa.eFact.SDK3.eFact.TimbrarComprobante(SCCIDemo, comprobante);
 
-                    Log.WriteStr("CM:" + aCobroMultiple + ".Resultado Timbre del Comprobante", RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".Resultado Timbre del Comprobante", ArchivoLog);
                     xml = comprobanteConTimbreFiscalDigital.Serialize(false);
 
-                    Log.WriteStr("CM:" + aCobroMultiple + ".Guarda Comprobante Timbre", RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".Guarda Comprobante Timbre", ArchivoLog);
                     comprobanteConTimbreFiscalDigital.GuardarArchivo(RutaCobros + w + ".xml", false);
 
                     TimbreFiscalDigital Timbre = TimbreFiscalDigital.Deserialize(comprobanteConTimbreFiscalDigital);
@@ -560,7 +560,7 @@ namespace GarvoLin
                     newImage = System.Drawing.Image.FromFile(RutaCobros + UUID + ".jpg");
                     QR = FE.imageToByteArrayjpeg(newImage);
                     newImage.Dispose();
-                    Log.WriteStr("CM:" + aCobroMultiple + ".Cobro Multiple generado: " + aSerie + "-" + aCobroMultiple, RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".Cobro Multiple generado: " + aSerie + "-" + aCobroMultiple, ArchivoLog);
 
                     FCDCFD.InsertaCfdi(aSerie,
                         aCobroMultiple,
@@ -587,7 +587,7 @@ namespace GarvoLin
                         MiCon);
                     if (FCDCFD.Error != "")
                     {
-                        Log.WriteStr("CM:" + aCobroMultiple + ".Error al insertar información en GARDELIXFactCobMCFD." + FCDCFD.Error, RutaTemplates);
+                        Log.WriteStr("CM:" + aCobroMultiple + ".Error al insertar información en GARDELIXFactCobMCFD." + FCDCFD.Error, ArchivoLog);
                         Error += FCDCFD.Error;
                     }
 
@@ -596,18 +596,18 @@ namespace GarvoLin
                             aCobroMultiple.ToString(), CFDIVersion, UUID, MiCon);
                     if (FC.Error != "")
                     {
-                        Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar el Cobro Múltiple." + FC.Error, RutaTemplates);
+                        Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar el Cobro Múltiple." + FC.Error, ArchivoLog);
                         Error += FC.Error;
                     }
 
                     FacS.ActualizaFacSerie(aSerie, FolioCob, MiCon);
                     if (FacS.Error != "")
                     {
-                        Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar las Series." + FacS.Error, RutaTemplates);
+                        Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar las Series." + FacS.Error, ArchivoLog);
                         Error += FacS.Error;
                     }
 
-                    Log.WriteStr("CM:" + aCobroMultiple + ".Se ha generado el Sello de forma correcta", RutaTemplates);
+                    Log.WriteStr("CM:" + aCobroMultiple + ".Se ha generado el Sello de forma correcta", ArchivoLog);
 
                 }
                 catch (Exception EE)
@@ -621,7 +621,7 @@ namespace GarvoLin
                             MiCon.Open();
                             MiCon2.Open();
 
-                            Log.WriteStr("CM:" + aCobroMultiple + ".Documento repetido ya timbrado.", RutaTemplates);
+                            Log.WriteStr("CM:" + aCobroMultiple + ".Documento repetido ya timbrado.", ArchivoLog);
 
                             comprobanteConTimbreFiscalDigital = Scisa.eFact.SDK3.eFact.CFDIRecoveryComprobante(SCCIDemo, comprobante);
 
@@ -654,7 +654,7 @@ namespace GarvoLin
                             newImage = System.Drawing.Image.FromFile(RutaCobros + UUID + ".jpg");
                             QR = FE.imageToByteArrayjpeg(newImage);
                             newImage.Dispose();
-                            Log.WriteStr("CM:" + aCobroMultiple + ".Cobro Multiple generado: " + SerieCob + "-" + aCobroMultiple, RutaTemplates);
+                            Log.WriteStr("CM:" + aCobroMultiple + ".Cobro Multiple generado: " + SerieCob + "-" + aCobroMultiple, ArchivoLog);
 
                             FCDCFD.InsertaCfdi(aSerie,
                             aCobroMultiple,
@@ -681,7 +681,7 @@ namespace GarvoLin
                             MiCon);
                             if (FCDCFD.Error != "")
                             {
-                                Log.WriteStr("CM:" + aCobroMultiple + ".Error al insertar información en GARDELIXFactCobMCFD." + FCDCFD.Error, RutaTemplates);
+                                Log.WriteStr("CM:" + aCobroMultiple + ".Error al insertar información en GARDELIXFactCobMCFD." + FCDCFD.Error, ArchivoLog);
                                 Error += FCDCFD.Error;
                             }
 
@@ -690,23 +690,23 @@ namespace GarvoLin
                                      aCobroMultiple.ToString(), CFDIVersion, UUID, MiCon);                         
                             if (FC.Error != "")
                             {
-                                Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar el Cobro Múltiple." + FC.Error, RutaTemplates);
+                                Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar el Cobro Múltiple." + FC.Error, ArchivoLog);
                                 Error += FC.Error;
                             }
 
                             FacS.ActualizaFacSerie(aSerie, FolioCob, MiCon);
                             if (FacS.Error != "")
                             {
-                                Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar las Series." + FacS.Error, RutaTemplates);
+                                Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar las Series." + FacS.Error, ArchivoLog);
                                 Error += FacS.Error;
                             }
-                            Log.WriteStr("CM:" + aCobroMultiple + ".Se ha generado el Sello repetido de forma correcta", RutaTemplates);
-                            Log.WriteStr("---------------------------------------------------------------------------", RutaTemplates);
+                            Log.WriteStr("CM:" + aCobroMultiple + ".Se ha generado el Sello repetido de forma correcta", ArchivoLog);
+                            Log.WriteStr("---------------------------------------------------------------------------", ArchivoLog);
                             return Error == "";
                         }
                         catch (Exception e)
                         {
-                            Log.WriteStr("Error:"+e.ToString(), RutaTemplates);
+                            Log.WriteStr("Error:"+e.ToString(), ArchivoLog);
                             Error = e.Message;
                             return false;
                         }

@@ -11,15 +11,15 @@ namespace GarvoLin
         {
              S = "";
         }
-        public StrWrite(string S,string R)
+        public StrWrite(string S,string Archivo)
         {
             this.S =S;
             
         }
-        public void WriteStr(string S, string R)
+        public void WriteStr(string Mensaje, string Archivo)
         {
-            StreamWriter vStreamWriter = File.AppendText(R);
-            vStreamWriter.WriteLine(DateTime.Now.ToString() + "-" + S);
+            StreamWriter vStreamWriter = File.AppendText(Archivo);
+            vStreamWriter.WriteLine(DateTime.Now.ToString() + "-" + Mensaje);
             vStreamWriter.Close();
         }
     }
