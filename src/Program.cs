@@ -49,7 +49,7 @@ namespace GarvoLin
             string Archivo = "";
             string UUID = "";
             string Tabla = "";
-            string Campo = "";
+            string Where = "";
             string sello = "";
             string noCertificadoSAT = "";
             string selloSAT = "";
@@ -65,7 +65,7 @@ namespace GarvoLin
             string DireccionFE = "";
             string NombreXsl = "";
             string Documento = "";
-            string UserFE = "";
+            string Telefono = "";
             string Telefono1 = "";
             string TipoProceso = "";
 
@@ -163,7 +163,7 @@ namespace GarvoLin
                 dbGARDELIX.Conexion miConexion = new dbGARDELIX.Conexion();
                 miConexion.LeeBaseDeDatos(Globales.MiConeccionS, Base);
                 SqlConnection Conexion = new SqlConnection("");
-                SqlConnection GARDELIXCargosOtrosPDF = new SqlConnection("");
+                SqlConnection ConexionClavesSAT = new SqlConnection("");
                 if (miConexion.Error != "")
                 {
                     miFile.WriteStr("No se ha podido establecer el ODBC de la Base." + miConexion.Error, Ruta);
@@ -173,21 +173,21 @@ namespace GarvoLin
                 {
                     miFile.WriteStr(miConexion.BaseValor, Ruta);
                     Conexion = new SqlConnection(miConexion.MiConeccionS2);
-                    GARDELIXCargosOtrosPDF = new SqlConnection(miConexion.MiConeccionS2);
+                    ConexionClavesSAT = new SqlConnection(miConexion.MiConeccionS2);
                     try
                     {
                         Conexion.ConnectionString = miConexion.MiConeccionS2;
                         Conexion.Open();
-                        GARDELIXCargosOtrosPDF.ConnectionString = miConexion.MiConeccionS2;
-                        GARDELIXCargosOtrosPDF.Open();
+                        ConexionClavesSAT.ConnectionString = miConexion.MiConeccionS2;
+                        ConexionClavesSAT.Open();
                     }
                     catch (Exception miErrorSQL)
                     {
                         miFile.WriteStr("No se ha podido establecer la conexión con el servidor." + miErrorSQL.Message, Ruta);
                         Conexion.Close();
                         Conexion.Dispose();
-                        GARDELIXCargosOtrosPDF.Close();
-                        GARDELIXCargosOtrosPDF.Dispose();
+                        ConexionClavesSAT.Close();
+                        ConexionClavesSAT.Dispose();
                         Environment.Exit(1);
                     }
                 }
@@ -234,7 +234,7 @@ namespace GarvoLin
                         cformatopdf = Serie2.CFDIFormatoPDF;
                         comprobanteEmisor.Rfc = Serie2.RFCC;
                         comprobanteEmisor.Nombre = Cadena.QuitaEspaciosBlanco(Serie2.Nombre);
-                        UserFE = Cadena.QuitaEspaciosBlanco(Serie2.Telefono);
+                        Telefono = Cadena.QuitaEspaciosBlanco(Serie2.Telefono);
                         Telefono1 = Cadena.QuitaEspaciosBlanco(Serie2.Telefono1);
                         comprobante.LugarExpedicion = Cadena.QuitaEspaciosBlanco(Serie2.LugarExpedicion);
                         comprobanteEmisor.RegimenFiscal = Serie2.RegimenFiscal;
@@ -249,8 +249,8 @@ namespace GarvoLin
                         miFile.WriteStr(Serie2.Error, Ruta);
                         Conexion.Close();
                         Conexion.Dispose();
-                        GARDELIXCargosOtrosPDF.Close();
-                        GARDELIXCargosOtrosPDF.Dispose();
+                        ConexionClavesSAT.Close();
+                        ConexionClavesSAT.Dispose();
                         Environment.Exit(1);
                     }
                 }
@@ -259,8 +259,8 @@ namespace GarvoLin
                     miFile.WriteStr("Error al leer la Serie " + Serie + ". Verificar" + errorSQL1.Message, Ruta);
                     Conexion.Close();
                     Conexion.Dispose();
-                    GARDELIXCargosOtrosPDF.Close();
-                    GARDELIXCargosOtrosPDF.Dispose();
+                    ConexionClavesSAT.Close();
+                    ConexionClavesSAT.Dispose();
                     Environment.Exit(1);
                 }
                 try
@@ -312,8 +312,8 @@ namespace GarvoLin
                         miFile.WriteStr(FolioSerie.Error, Ruta);
                         Conexion.Close();
                         Conexion.Dispose();
-                        GARDELIXCargosOtrosPDF.Close();
-                        GARDELIXCargosOtrosPDF.Dispose();
+                        ConexionClavesSAT.Close();
+                        ConexionClavesSAT.Dispose();
                         Environment.Exit(1);
                     }
                 }
@@ -322,8 +322,8 @@ namespace GarvoLin
                     miFile.WriteStr("Error al leer el Folio de la Serie: " + Serie + " Folio: " + FolioFacturaC.ToString() + ". Verificar" + errorSQL2.Message, Ruta);
                     Conexion.Close();
                     Conexion.Dispose();
-                    GARDELIXCargosOtrosPDF.Close();
-                    GARDELIXCargosOtrosPDF.Dispose();
+                    ConexionClavesSAT.Close();
+                    ConexionClavesSAT.Dispose();
                     Environment.Exit(1);
                 }
                 comprobante.Version = "3.3";
@@ -381,7 +381,7 @@ namespace GarvoLin
                                 Cliente = Facturas.Cliente;
                                 Comentario = Facturas.Comentario;
                                 DireccionFE = Facturas.DireccionFE;
-                                comprobante.Conceptos = Det.LeeConceptos(NumFac, Facturas.PorcIva, Conexion, GARDELIXCargosOtrosPDF);
+                                comprobante.Conceptos = Det.LeeConceptos(NumFac, Facturas.PorcIva, Conexion, ConexionClavesSAT);
                                 comprobante.Impuestos.Traslados = Det.LeeImpuestos(NumFac, Det.SubTotalIva16, Conexion);
                                 TotalSub = Det.TotalSubtotal;
                                 TotalDescuento = Det.TotalDescuento;
@@ -392,8 +392,8 @@ namespace GarvoLin
                                     miFile.WriteStr(Det.ErrorI, Ruta);
                                     Conexion.Close();
                                     Conexion.Dispose();
-                                    GARDELIXCargosOtrosPDF.Close();
-                                    GARDELIXCargosOtrosPDF.Dispose();
+                                    ConexionClavesSAT.Close();
+                                    ConexionClavesSAT.Dispose();
                                     Environment.Exit(1);
                                 }
                             }
@@ -402,8 +402,8 @@ namespace GarvoLin
                                 miFile.WriteStr(Facturas.Error, Ruta);
                                 Conexion.Close();
                                 Conexion.Dispose();
-                                GARDELIXCargosOtrosPDF.Close();
-                                GARDELIXCargosOtrosPDF.Dispose();
+                                ConexionClavesSAT.Close();
+                                ConexionClavesSAT.Dispose();
                                 Environment.Exit(1);
                             }
                         }
@@ -412,8 +412,8 @@ namespace GarvoLin
                             miFile.WriteStr("Error al leer los datos generales de la Factura - GARDELIXFac." + errorSQL3.Message, Ruta);
                             Conexion.Close();
                             Conexion.Dispose();
-                            GARDELIXCargosOtrosPDF.Close();
-                            GARDELIXCargosOtrosPDF.Dispose();
+                            ConexionClavesSAT.Close();
+                            ConexionClavesSAT.Dispose();
                             Environment.Exit(1);
                         }
                         break;
@@ -592,19 +592,19 @@ namespace GarvoLin
                             {
                                 case 1:
                                     Tabla = "GARDELIXFacCFD";
-                                    Campo = "Where NumFac = '" + NumFac.Replace("'", "''") + "'";
+                                    Where = "Where NumFac = '" + NumFac.Replace("'", "''") + "'";
                                     break;
                                 case 4:
                                     Tabla = "SAVNCredCFD";
-                                    Campo = "Where NCredito = '" + NCredito.Replace("'", "''") + "'";
+                                    Where = "Where NCredito = '" + NCredito.Replace("'", "''") + "'";
                                     break;
                                 default:
                                     break;
                             }
-                            if (miGLobales.EsNull(Tabla, "TimbradoCodigoQR", Campo, Conexion))
+                            if (miGLobales.EsNull(Tabla, "TimbradoCodigoQR", Where, Conexion))
                             {
                                 Img = miEspecialesPDF.imageToByteArrayjpeg(pdf.ConstruirQRjpeg(comprobanteEmisor.Rfc, comprobanteReceptor.Rfc, comprobante.Total, UUID, Directorio));
-                                miGLobales.ActualizaCampoImg(Tabla, "TimbradoCodigoQR", Img, Campo, Conexion);
+                                miGLobales.ActualizaCampoImg(Tabla, "TimbradoCodigoQR", Img, Where, Conexion);
                             }
                             File.Delete(Directorio + Archivo + "Temp.xml");
                         }
@@ -643,7 +643,7 @@ namespace GarvoLin
                         switch (Tipo)
                         {
                             case 1:
-                                Det.ReemplazaDescripcion(NumFac, Directorio + Archivo + "Temp.xml", Conexion, GARDELIXCargosOtrosPDF);
+                                Det.ReemplazaDescripcion(NumFac, Directorio + Archivo + "Temp.xml", Conexion, ConexionClavesSAT);
                                 break;
                             case 4:
                                 NCreditoDet.ReemplazaDescripcion(NCredito, Directorio + Archivo + "Temp.xml", Conexion);
@@ -675,7 +675,7 @@ namespace GarvoLin
                         if (cformatopdf == 1)
                         {
                             pdf.ConstruirPdf(Serie + FolioFacturaF.ToString(), Directorio, Archivo, comprobanteEmisor.Rfc, comprobanteReceptor.Rfc,
-                                comprobante.Total, Tipo, NombreXsl, UUID, TipoDocumento, TotalLetra, Vendedor, Referencia, Comentario, UserFE, Telefono1, CFDDirectorioAPI, "", Cliente, Documento, Descuento, OrdCompra,"","");
+                                comprobante.Total, Tipo, NombreXsl, UUID, TipoDocumento, TotalLetra, Vendedor, Referencia, Comentario, Telefono, Telefono1, CFDDirectorioAPI, "", Cliente, Documento, Descuento, OrdCompra,"","");
                             Img = miEspecialesPDF.imageToByteArrayjpeg(pdf.CodigoQR);
                             if (pdf.Error != "")
                             {
