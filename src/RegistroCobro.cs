@@ -57,14 +57,14 @@ namespace GarvoLin
                 string Calle;
                 string RutaXML;
 
-                string F;
+                string FormaDePago;
                 string Ano;
                 string Mes;
                 string Dia;
 
                 string Capturo;
 
-                string w;
+                string NombreArchivo;
                 string xml;
                 string Sello;
                 string CadenaOriginal;
@@ -75,7 +75,7 @@ namespace GarvoLin
                 string SelloSAT;
                 string NumerodePago;
 
-                string SerieCFD;
+                string IdDocumento;
 
                 decimal Monto;
 
@@ -320,10 +320,10 @@ namespace GarvoLin
 
                         Cliente = FC.Cliente;
                         DirFE = FC.DireccionFE;
-                        F = FC.FormaDePago;
+                        FormaDePago = FC.FormaDePago;
                         Monto = FC.Monto;
                         CFDPago.FechaPago = FC.FechaPago.Subtract(new TimeSpan(0, 0, 0)); ;
-                        CFDPago.FormaDePagoP = F;
+                        CFDPago.FormaDePagoP = FormaDePago;
                         CFDPago.MonedaP = FC.Moneda;
                         CFDPago.TipoCambioP = FC.TipoCambio;
                         if (CFDPago.MonedaP == "MXN")
@@ -352,7 +352,7 @@ namespace GarvoLin
                     return false;
                 }
 
-                w = CFDEmi.Rfc + "_COB_" + aSerie + aCobroMultiple.PadLeft(6, '0') + "_" + Ano + Mes + Dia;
+                NombreArchivo = CFDEmi.Rfc + "_COB_" + aSerie + aCobroMultiple.PadLeft(6, '0') + "_" + Ano + Mes + Dia;
 
                 if (Para.DirectorioCobroElectronicoAgeM)
                 {
@@ -444,14 +444,14 @@ namespace GarvoLin
                         ///////// CICLO COBROS RELACIONADOS ////////
                         while (DR6.Read())
                         {
-                            SerieCFD = DR6["UUID"].ToString();
+                            IdDocumento = DR6["UUID"].ToString();
                             NumerodePago = DR6["NumPagoFac"].ToString();
                             Monto = Math.Round((decimal)DR6["Monto"], 2);
 
                             try
                             {
                                 PDR = new PagosPagoDoctoRelacionado();
-                                PDR.IdDocumento = SerieCFD;
+                                PDR.IdDocumento = IdDocumento;
                                 PDR.Serie = DR6["SerieCFD"].ToString();
                                 PDR.Folio = DR6["FacturaCFD"].ToString();
                                 PDR.MonedaDR = ObtieneClaveMoneda(DR6["Moneda"].ToString(), MiCon2);
@@ -519,7 +519,7 @@ namespace GarvoLin
 
                     comprobante = Scisa.eFact.SDK3.eFact.FirmarComprobante(SCCIDemo, CSD, CFD);
                     xml = comprobante.Serialize(false);
-                    comprobante.GuardarArchivo(RutaCobros + w + ".xml", false);
+                    comprobante.GuardarArchivo(RutaCobros + NombreArchivo + ".xml", false);
 
                     Log.WriteStr("CM:" + aCobroMultiple + ".Timbrado del Comprobante", ArchivoLog);
                     comprobanteConTimbreFiscalDigital = Scisa.eFact.SDK3.eFact.TimbrarComprobante(SCCIDemo, comprobante);
@@ -528,7 +528,7 @@ namespace GarvoLin
                     xml = comprobanteConTimbreFiscalDigital.Serialize(false);
 
                     Log.WriteStr("CM:" + aCobroMultiple + ".Guarda Comprobante Timbre", ArchivoLog);
-                    comprobanteConTimbreFiscalDigital.GuardarArchivo(RutaCobros + w + ".xml", false);
+                    comprobanteConTimbreFiscalDigital.GuardarArchivo(RutaCobros + NombreArchivo + ".xml", false);
 
                     TimbreFiscalDigital Timbre = TimbreFiscalDigital.Deserialize(comprobanteConTimbreFiscalDigital);
                     CadenaOriginal = Timbre.CadenaOriginalTimbreFiscalDigital;
@@ -537,7 +537,7 @@ namespace GarvoLin
 
 
                     //Obtiene los datos directo del XML timbrado
-                    LeeXML.LeeXml(RutaCobros + w + ".xml");
+                    LeeXML.LeeXml(RutaCobros + NombreArchivo + ".xml");
                     Dt = DateTime.Parse(LeeXML.FechaEmision);
                     Sello = LeeXML.Sello;
                     Certificado = LeeXML.NoCertificado;
@@ -582,7 +582,7 @@ namespace GarvoLin
                         Ano,
                         Mes,
                         Dia,
-                        w,
+                        NombreArchivo,
                         QR, 0, CFDIVersion,
                         MiCon);
                     if (FCDCFD.Error != "")
@@ -625,10 +625,10 @@ namespace GarvoLin
 
                             comprobanteConTimbreFiscalDigital = Scisa.eFact.SDK3.eFact.CFDIRecoveryComprobante(SCCIDemo, comprobante);
 
-                            comprobanteConTimbreFiscalDigital.GuardarArchivo(RutaCobros + w + ".xml", false);
+                            comprobanteConTimbreFiscalDigital.GuardarArchivo(RutaCobros + NombreArchivo + ".xml", false);
                             xml = comprobanteConTimbreFiscalDigital.Serialize(false);
 
-                            LeeXML.LeeXml(RutaCobros + w + ".xml");
+                            LeeXML.LeeXml(RutaCobros + NombreArchivo + ".xml");
 
                             Dt = DateTime.Parse(LeeXML.FechaEmision);
                             Sello = LeeXML.Sello;
@@ -676,7 +676,7 @@ namespace GarvoLin
                             Ano,
                             Mes,
                             Dia,
-                            w,
+                            NombreArchivo,
                             QR, 0, CFDIVersion,
                             MiCon);
                             if (FCDCFD.Error != "")
