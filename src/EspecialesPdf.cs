@@ -11,7 +11,7 @@ namespace GarvoLin
     class EspecialesPdf
     {
 
-        public static bool GeneraCBB(string RFCEmisor, string RFCReceptor, Double Total, string UUID, string generationDirectory)
+        public static bool GeneraCBB(string RFCEmisor, string RFCReceptor, Double Total, string UUID, string rutaImagen)
         {
             StrWrite Str = new StrWrite ();
             string nameLogFile = "CFDILog.txt";
@@ -29,7 +29,7 @@ namespace GarvoLin
             {
                 Image img = encoder.Encode(QR);
 
-                img.Save(generationDirectory, ImageFormat.Jpeg);
+                img.Save(rutaImagen, ImageFormat.Jpeg);
 
                 img.Dispose();
                 return true;
@@ -44,7 +44,7 @@ namespace GarvoLin
             }
         }
 
-        public static bool GeneraCBBbmp(string RFCEmisor, string RFCReceptor, Double Total, string UUID, string generationDirectory)
+        public static bool GeneraCBBbmp(string RFCEmisor, string RFCReceptor, Double Total, string UUID, string rutaImagen)
         {
             StrWrite Str = new StrWrite();
             string nameLogFile = "CFDILog.txt";
@@ -62,7 +62,7 @@ namespace GarvoLin
             {
                 Image img = encoder.Encode(QR);
 
-                img.Save(generationDirectory, ImageFormat.Bmp);
+                img.Save(rutaImagen, ImageFormat.Bmp);
 
                 img.Dispose();
                 return true;
@@ -77,7 +77,7 @@ namespace GarvoLin
             }
         }
 
-        public static bool GeneraCBBjpeg(string RFCEmisor, string RFCReceptor, Double Total, string UUID, string generationDirectory)
+        public static bool GeneraCBBjpeg(string RFCEmisor, string RFCReceptor, Double Total, string UUID, string rutaImagen)
         {
             StrWrite Str = new StrWrite();
             string nameLogFile = "CFDILog.txt";
@@ -96,7 +96,7 @@ namespace GarvoLin
             {
                 Image img = encoder.Encode(QR);
 
-                img.Save(generationDirectory, ImageFormat.Jpeg);
+                img.Save(rutaImagen, ImageFormat.Jpeg);
 
                 img.Dispose();
                 return true;
@@ -111,7 +111,7 @@ namespace GarvoLin
             }
         }
         
-        public static Boolean ActualizaXsl(string ubicacionArchivoXSL, string UUID, int Tipo, string NombreXsl,
+        public static Boolean ActualizaXsl(string ubicacionArchivoXSL, string RutaCodigoQR, int Tipo, string NombreXsl,
             string TipoDocumento, string TotalLetra, string Vendedor, string Referencia, string Comentario, string Telefono,
             string Telefono1, string CFDDirectorioAPI, string Regalos, string Cliente, string FolioDocumento, string Descuento,
             string OrdCompra, string TipoCliente, string ClasificacionCliente)
@@ -127,7 +127,7 @@ namespace GarvoLin
                 while (!objReader.EndOfStream)
                 {
                     string newText = objReader.ReadLine ();
-                    newText  = newText.Replace("UUID_REPLACE", UUID);
+                    newText  = newText.Replace("UUID_REPLACE", RutaCodigoQR);
                     newText  = newText.Replace("TIPODOCUMENTO_REPLACE", TipoDocumento);
                     newText  = newText.Replace("TOTALLETRA_REPLACE", TotalLetra);
                     newText  = newText.Replace("VENDEDOR_REPLACE", Vendedor);

@@ -14,7 +14,7 @@ namespace GarvoLin.dbGARDELIX
         public string NombreArchivo = "";
         public DateTime FechaAlta;
 
-        public void ActualizaXml(string Serie, string Factura, string Xml, SqlConnection Coneccion)
+        public void ActualizaXml(string Serie, string CobroMultiple, string Xml, SqlConnection Coneccion)
         {
 
 
@@ -28,7 +28,7 @@ namespace GarvoLin.dbGARDELIX
                 sql = "Update GARDELIXFactCobMCFD Set CFDXml = @Xml " +
 
                     " Where Serie = @Serie" +
-                    " And CobroMultiple = @NumFac";
+                    " And CobroMultiple = @CobroMultiple";
 
                 FactCUpdateStr = sql;
 
@@ -40,7 +40,7 @@ namespace GarvoLin.dbGARDELIX
 
                 myCommand2.Parameters.Add("@Serie", System.Data.SqlDbType.VarChar).Value = Serie ?? "";
 
-                myCommand2.Parameters.Add("@NumFac", System.Data.SqlDbType.VarChar).Value = Factura ?? "";
+                myCommand2.Parameters.Add("@CobroMultiple", System.Data.SqlDbType.VarChar).Value = CobroMultiple ?? "";
 
                 myCommand2.ExecuteNonQuery();
 
