@@ -40,7 +40,6 @@ namespace GarvoLin.dbGARDELIX
                     return Valor;
                 }
                 
-                //EN EJECUCION
                 SqlDataReader RLeerInv = null;
 
                 SqlCommand CLeerInv = new SqlCommand("Select " + Campo + " From " + Tabla + " Where " + CampoInv + " = @NoIdentificacion ", Coneccion);
@@ -72,7 +71,6 @@ namespace GarvoLin.dbGARDELIX
             List<ComprobanteConcepto> Detalle = new List<ComprobanteConcepto>();
             try
             {
-                //EN EJECUCION
                 SqlDataReader RLeerF = null;
                 SqlCommand CLeerF = new SqlCommand("Select * From GARDELIXFacDet  Where NumFac = @NumFac", Coneccion);
                 CLeerF.Parameters.AddWithValue("@NumFac", (object)Factura ?? DBNull.Value);
@@ -204,7 +202,6 @@ namespace GarvoLin.dbGARDELIX
                 string Cadena = "";
                 Globales Glo = new Globales();
                 
-                //EN EJECUCION
                 SqlDataReader RLeerF = null;
                 SqlCommand CLeerF = new SqlCommand("Select * From GARDELIXFacDet  Where NumFac = @NumFac", Coneccion);
                 CLeerF.Parameters.AddWithValue("@NumFac", (object)Factura ?? DBNull.Value);
