@@ -46,24 +46,24 @@ namespace GarvoLin
                 //Parametros
                 try
                 {
-                    FolioDocumento = args[2].ToString();
-                    Base = args[0].ToString();
-                    Serie = args[1].ToString();
-                    UserId = args[3].ToString();
-                    CFDCertificadoPass = args[4].ToString();
+                    FolioDocumento = args[2];
+                    Base = args[0];
+                    Serie = args[1];
+                    UserId = args[3];
+                    CFDCertificadoPass = args[4];
                     Tipo = Convert.ToInt32(args[5]);
                     CFDDirectorio = "";
                     switch (Tipo)
                     {
                         case 10:
-                            Factura = args[2].ToString();
+                            Factura = args[2];
                             LeyendaProceso = " Factura: " + Factura;
                             NombreXsl = "GARDELIX71-CFDI.xsl";
                             RequestXml = "FAC_" + FolioDocumento + "requestC.xml";
                             break;
 
                         case 40:
-                            NotaCredito = args[2].ToString();
+                            NotaCredito = args[2];
                             LeyendaProceso = " Nota de Crédito: " + NotaCredito;
                             NombreXsl = "GARDELIX71-CFDI-NC.xsl";
                             RequestXml = "NCred_" + FolioDocumento + "requestC.xml";
@@ -142,7 +142,7 @@ namespace GarvoLin
                     case 10:
                         GARDELIXFacCFD.LeeFacCFD(Factura, Coneccion);
                         ExisteFolio = GARDELIXFacCFD.ExisteFolio;
-                        FolioDocumentoC = int.Parse(GARDELIXFacCFD.FolioC.ToString());
+                        FolioDocumentoC = int.Parse(GARDELIXFacCFD.FolioC);
                         NombreArchivo = GARDELIXFacCFD.NombreCFD;
                         y = GARDELIXFacCFD.FechaAlta.Year.ToString();
                         m = GARDELIXFacCFD.FechaAlta.Month.ToString();
@@ -154,7 +154,7 @@ namespace GarvoLin
                     case 40:
                         SAVNCredCFD.LeeNCredCFD(NotaCredito, Coneccion);
                         ExisteFolio = SAVNCredCFD.ExisteFolio;
-                        FolioDocumentoC = int.Parse(SAVNCredCFD.FolioC.ToString());
+                        FolioDocumentoC = int.Parse(SAVNCredCFD.FolioC);
                         NombreArchivo = SAVNCredCFD.NombreCFD;
                         y = SAVNCredCFD.FechaAlta.Year.ToString();
                         m = SAVNCredCFD.FechaAlta.Month.ToString();

@@ -14,7 +14,6 @@ namespace GarvoLin
                                   string CFDDirectorioAPI, string Regalos, string Cliente, string FolioDocumento, string Descuento, string OrdCompra, string TipoCliente, string ClasificacionCliente )
         {
             Error = "";
-            EspecialesPdf miEspecialesPDF = new EspecialesPdf();
             bool res = EspecialesPdf.GeneraCBBjpeg(RFCEmisor, RFCReceptor, (double)Total, UUID, ubicacion + UUID + ".jpg");
             if( res == true )
             {
@@ -47,7 +46,6 @@ namespace GarvoLin
         }
         public Image ConstruirQRbmp(string RFCEmisor, string RFCReceptor, decimal Total, string UUID, string Ubicacion)
         {
-            EspecialesPdf miEspecialesPDF = new EspecialesPdf();
             bool res = EspecialesPdf.GeneraCBBbmp(RFCEmisor, RFCReceptor, (double)Total, UUID, Ubicacion + UUID + ".bmp");
             if (res == true)
             {
@@ -62,7 +60,6 @@ namespace GarvoLin
         }
         public Image ConstruirQRjpeg(string RFCEmisor, string RFCReceptor, decimal Total, string UUID, string Ubicacion)
         {
-            EspecialesPdf miEspecialesPDF = new EspecialesPdf();
             bool res = EspecialesPdf.GeneraCBBjpeg(RFCEmisor, RFCReceptor, (double)Total, UUID, Ubicacion + UUID + ".jpg");
             if (res == true)
             {

@@ -131,22 +131,22 @@ namespace GarvoLin
                 miFile.WriteStr("Facturación", Ruta);
                 try
                 {
-                    Base = args[0].ToString();
-                    Serie = args[1].ToString();
-                    Documento = args[2].ToString();
-                    UserId = args[3].ToString();
-                    UserPwd = args[4].ToString();
+                    Base = args[0];
+                    Serie = args[1];
+                    Documento = args[2];
+                    UserId = args[3];
+                    UserPwd = args[4];
                     Tipo = Convert.ToInt32(args[5]);
                     RutaArchivosXML = "";
                     switch (Tipo)
                     {
                         case 1:
-                            NumFac = args[2].ToString();
+                            NumFac = args[2];
                             DescripcionDocumento = " Factura: " + NumFac;
                             NombreXsl = "GARDELIX71-CFDI.xsl";
                             break;
                         case 4:
-                            NCredito = args[2].ToString();
+                            NCredito = args[2];
                             DescripcionDocumento = " Nota de Crédito: " + NCredito;
                             NombreXsl = "GARDELIX71-CFDI-NC.xsl";
                             break;

@@ -90,11 +90,11 @@ namespace GarvoLin
 
                 try
                 {
-                    aBase = args[0].ToString();
-                    aSerie = args[1].ToString();
-                    aCobroMultiple = args[2].ToString();
-                    aUserId = args[3].ToString();
-                    aCFDICertificadoPass = args[4].ToString();
+                    aBase = args[0];
+                    aSerie = args[1];
+                    aCobroMultiple = args[2];
+                    aUserId = args[3];
+                    aCFDICertificadoPass = args[4];
                     aTipo = Convert.ToInt32(args[5]);
                     Log.WriteStr("CM:" + aCobroMultiple + ",CobroMultiple:" + aCobroMultiple + " Base:" + aBase + " Serie:" + aSerie +
                         " CobroMultiple:" + aCobroMultiple + " UserId:" + aUserId + " CFDICertificadoPass: ****" + " Tipo: " + aTipo.ToString(), ArchivoLog);
@@ -286,7 +286,7 @@ namespace GarvoLin
 
                 CFD.Version = "3.3";
                 CFD.Serie = aSerie;
-                CFD.Folio = aCobroMultiple.ToString();
+                CFD.Folio = aCobroMultiple;
 
                 // Comprobante
                 try
@@ -315,7 +315,7 @@ namespace GarvoLin
                         CFD.Total = 0;
                         CFD.TipoDeComprobante = "P";
                         CFD.Moneda = "XXX";
-                        CFD.TipoCambio = Convert.ToDecimal(0.0000);
+                        CFD.TipoCambio = 0;
                         CFD.TipoCambioSpecified = false;
 
                         Cliente = FC.Cliente;
@@ -356,7 +356,7 @@ namespace GarvoLin
 
                 if (Para.DirectorioCobroElectronicoAgeM)
                 {
-                    RutaCobros = RutaCobros + Ano.ToString() + "-" + Mes.ToString() + "\\";
+                    RutaCobros = RutaCobros + Ano + "-" + Mes + "\\";
                     if (!Directory.Exists(RutaCobros))
                     {
                         Directory.CreateDirectory(RutaCobros);
@@ -390,8 +390,6 @@ namespace GarvoLin
                     Esp.QuitaEspaciosBlanco(Cli.Ciudad);
                     Esp.QuitaEspaciosBlanco(Cli.Estado);
                     Esp.QuitaEspaciosBlanco(Cli.Pais);
-                    string TipoCliente = Cli.TipoCliente;
-                    string ClasificacionCliente = Cli.ClasificacionCliente;
                 }
                 else
                 {
@@ -457,7 +455,7 @@ namespace GarvoLin
                                 PDR.MonedaDR = ObtieneClaveMoneda(DR6["Moneda"].ToString(), MiCon2);
                                 if (CFDPago.MonedaP != PDR.MonedaDR)
                                 {
-                                    PDR.TipoCambioDR = Math.Round((MontoTotalCobro / CFDPago.Monto), 6) + Convert.ToDecimal(0.000001);
+                                    PDR.TipoCambioDR = Math.Round((MontoTotalCobro / CFDPago.Monto), 6) + 0.000001M;
                                     PDR.TipoCambioDRSpecified = true;
                                 }
                                 PDR.MetodoDePagoDR = "PPD";
@@ -565,7 +563,7 @@ namespace GarvoLin
                     FCDCFD.InsertaCfdi(aSerie,
                         aCobroMultiple,
                         aSerie,
-                        aCobroMultiple.ToString(),
+                        aCobroMultiple,
                         Sello,
                         xml,
                         CadenaOriginal,
@@ -593,7 +591,7 @@ namespace GarvoLin
 
                     FC.ActualizaCobroM(aCobroMultiple,
                             aSerie,
-                            aCobroMultiple.ToString(), CFDIVersion, UUID, MiCon);
+                            aCobroMultiple, CFDIVersion, UUID, MiCon);
                     if (FC.Error != "")
                     {
                         Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar el Cobro Múltiple." + FC.Error, ArchivoLog);
@@ -659,7 +657,7 @@ namespace GarvoLin
                             FCDCFD.InsertaCfdi(aSerie,
                             aCobroMultiple,
                             aSerie,
-                            aCobroMultiple.ToString(),
+                            aCobroMultiple,
                             Sello,
                             xml,
                             CadenaOriginal,
@@ -687,7 +685,7 @@ namespace GarvoLin
 
                             FC.ActualizaCobroM(aCobroMultiple,
                                      aSerie,
-                                     aCobroMultiple.ToString(), CFDIVersion, UUID, MiCon);                         
+                                     aCobroMultiple, CFDIVersion, UUID, MiCon);                         
                             if (FC.Error != "")
                             {
                                 Log.WriteStr("CM:" + aCobroMultiple + ".Error al actualizar el Cobro Múltiple." + FC.Error, ArchivoLog);

@@ -56,9 +56,7 @@ namespace GarvoLin.dbGARDELIX
 
             BaseValor = "Server:" + ServerName;
 
-               string StringReplace = StringConexion; 
-
-               MiConeccionS2 = StringReplace.Replace("SERVER", ServerName);
+               MiConeccionS2 = StringConexion.Replace("SERVER", ServerName);
 
 
                MiConeccionS2 = MiConeccionS2.Replace("BASE", BaseDeDatos);

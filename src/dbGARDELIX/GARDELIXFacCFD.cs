@@ -54,10 +54,6 @@ namespace GarvoLin.dbGARDELIX
            
             try
             {
-                string NumFac      = Factura;
-                string CFDSerie    = SerieC;
-                string CFDFactura  = FolioC;
-
                 string SQL;
                 SQL = "Insert Into GARDELIXFacCFD (NumFac, SerieCFD, FacturaCFD, NombreCFD, CFDCancelado, CFDSelloDigital,CFDXML,CFDCadenaOriginal," +
                         "CFDCertificado, AprobacionNumero,AprobacionAge, FacturaTotal,FacturaIva,Capturo,FechaAlta,FechaAltaHora,RFC, " +
@@ -68,13 +64,13 @@ namespace GarvoLin.dbGARDELIX
                 SqlCommand cmd = new SqlCommand(SQL, Coneccion);
 
                 cmd.Parameters.Add("@NumFac", SqlDbType.VarChar);
-                cmd.Parameters["@NumFac"].Value = NumFac;
+                cmd.Parameters["@NumFac"].Value = Factura;
 
                 cmd.Parameters.Add("@CFDSerie", SqlDbType.VarChar);
-                cmd.Parameters["@CFDSerie"].Value = CFDSerie;
+                cmd.Parameters["@CFDSerie"].Value = SerieC;
 
                 cmd.Parameters.Add("@CFDFactura", SqlDbType.Int);
-                cmd.Parameters["@CFDFactura"].Value = CFDFactura;
+                cmd.Parameters["@CFDFactura"].Value = FolioC;
 
                 cmd.Parameters.Add("@NombreCFD", SqlDbType.VarChar);
                 cmd.Parameters["@NombreCFD"].Value = NombreArchivoPdf + ".pdf";
