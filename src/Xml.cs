@@ -98,7 +98,7 @@ namespace GarvoLin
                     }
   
                 }
-                catch (Exception exx) {
+                catch (Exception) {
                 }
             }
 

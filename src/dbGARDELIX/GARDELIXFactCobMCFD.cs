@@ -9,7 +9,6 @@ namespace GarvoLin.dbGARDELIX
         public string Xml = "";
         public bool ExisteFolio;
         public string FolioC = "";
-        private string sSQL = "";
         public string FactCUpdateStr = "";
         public string NombreArchivo = "";
         public DateTime FechaAlta;
